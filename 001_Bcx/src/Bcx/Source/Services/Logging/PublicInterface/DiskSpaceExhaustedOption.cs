@@ -1,0 +1,8 @@
+namespace Quanotra.Logging
+{
+	public enum DiskSpaceExhaustedOption
+	{
+		ThrowException,
+		DiscardMessages
+	}
+}

@@ -1,0 +1,9 @@
+namespace Quanotra.Logging
+{
+	public enum LogFileCreationScheduleOption
+	{
+		None,
+		Daily,
+		Weekly
+	}
+}

@@ -1,0 +1,11 @@
+namespace Quanotra.Logging
+{
+	public enum LogFileLocation
+	{
+		TempDirectory,
+		LocalUserApplicationDirectory,
+		CommonApplicationDirectory,
+		ExecutableDirectory,
+		Custom
+	}
+}

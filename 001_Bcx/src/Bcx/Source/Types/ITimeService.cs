@@ -1,0 +1,9 @@
+using System;
+
+namespace Quanotra
+{
+	public interface ITimeService
+	{
+		DateTimeOffset Now { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Quanotra.Runtime.Remoting
+{
+	public interface IRemoteObject
+	{
+		T Ping<T>() where T : IRemoteObject;
+	}
+}

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Reactive.Disposables;
+using System.Reactive.Subjects;
+using System.Threading;
+
+namespace Quanotra.Reactive.Subjects
+{
+	public class DistributionSubject<T> : ISubject<T>
+	{
+		public IDisposable Subscribe(IObserver<T> observer)
+		{
+			T item;
+			if (this.itemQueue.TryDequeue(out item))
+			{
+				observer.OnNext(item);
+				observer.OnCompleted();
+				return Disposable.Empty;
+			}
+			this.Enqueue(observer);
+			return Disposable.Create(() => this.Remove(observer));
+		}
+
+		public void OnCompleted()
+		{
+			using (this.gate.Reader())
+			{
+				this.observers.ForEach(o => o.OnCompleted());
+			}
+			using (this.gate.Writer())
+			{
+				this.observers.Clear();
+			}
+		}
+
+		public void OnError(Exception error)
+		{
+			using (this.gate.Reader())
+			{
+				this.observers.ForEach(o => o.OnError(error));
+			}
+			using (this.gate.Writer())
+			{
+				this.observers.Clear();
+			}
+		}
+
+		public void OnNext(T value)
+		{
+			var observer = this.Dequeue();
+			if (observer == null)
+			{
+				this.itemQueue.Enqueue(value);
+			}
+			else
+			{
+				observer.OnNext(value);
+				observer.OnCompleted();
+			}
+		}
+
+		public void Dispose() 
+		{
+			OnCompleted();
+		}
+
+		private void Enqueue(IObserver<T> observer)
+		{
+			using (this.gate.Writer())
+			{
+				this.observers.Add(observer);
+			}
+		}
+
+		private void Remove(IObserver<T> observer)
+		{
+			using (this.gate.Writer())
+			{
+				this.observers.Remove(observer);
+			}
+		}
+
+		private IObserver<T> Dequeue()
+		{
+			IObserver<T> firstObserver = null;
+			using (gate.Reader())
+			{
+				if (observers.Count > 0)
+				{
+					firstObserver = this.observers[0];
+				}
+			}
+			if (firstObserver != null)
+			{
+				using (this.gate.Writer())
+				{
+					this.observers.RemoveAt(0);
+				}
+			}
+			return firstObserver;
+		}
+
+		private readonly ReaderWriterLockSlim gate = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
+		private readonly List<IObserver<T>> observers = new List<IObserver<T>>();
+		private readonly ConcurrentQueue<T> itemQueue = new ConcurrentQueue<T>();
+	}
+}
