@@ -3,11 +3,11 @@ using Quanotra.Collections;
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using Win32 = Quanotra.Win32.Win32Native;
 
 
 namespace Quanotra.Runtime.Remoting.Channels.Wipc
 {
+	using Win32 = Quanotra.Win32.Win32Native;
 	/// <summary>
 	/// Native interop library using WIPC
 	/// </summary>

@@ -1,5 +1,4 @@
 using Quanotra.ComponentModel;
-using Quanotra.Xml.Xsl;
 using System;
 using System.Linq;
 using System.Xml.Linq;

@@ -84,6 +84,18 @@ namespace Quanotra
 			return source.CreateSafe();
 		}
 		
+		public static DirectoryInfo
+		EnsureExists(this DirectoryInfo source)
+		{
+			return Helpers.Retry(() => Directory.CreateDirectory(source.FullName));
+		}
+		
+		public static string
+		GetSubpath(this DirectoryInfo source, string name)
+		{
+			return Path.Combine(source.FullName, name);
+		}
+		
 		public static FileInfo
 		CreateSafe(this FileInfo source)
 		{

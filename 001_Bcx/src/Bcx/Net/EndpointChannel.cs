@@ -5,7 +5,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Quanotra.Diagnostics;
-using Quanotra.Linq;
 using Quanotra.Net.NetworkInformation;
 using Quanotra.Win32;
 

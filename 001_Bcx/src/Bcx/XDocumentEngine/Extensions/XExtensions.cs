@@ -9,6 +9,7 @@ namespace Quanotra
 	using System.Security.Cryptography.X509Certificates;
 	using System.Xml;
 	using System.Xml.Linq;
+	using System.Xml.Schema;
 
 	public static class XExtensions
 	{
@@ -330,6 +331,64 @@ namespace Quanotra
 			}
 
 			return SaveOptions.None;
+		}
+
+		/// <summary>
+		/// A canonical copy of the document, for comparisons: validated against the optional schemas (which
+		/// adds the default values and types the simple values), without comments, processing instructions
+		/// and namespace declarations, with the attributes sorted.
+		/// </summary>
+		private static XDocument Normalize(this XDocument self, XmlSchemaSet schemaSet)
+		{
+			var hasSchemaInfo = schemaSet != null;
+
+			if (hasSchemaInfo)
+			{
+				self = new XDocument (self);
+				self.Validate (schemaSet, null, true);
+			}
+
+			return new XDocument (self.Root == null ? null : self.Root.Normalize (hasSchemaInfo));
+		}
+
+		private static XElement Normalize(this XElement self, bool hasSchemaInfo)
+		{
+			var attributes = self.Attributes ()
+				.Where (a => !a.IsNamespaceDeclaration && !XExtensions.IsSchemaLocation (a.Name))
+				.OrderBy (a => a.Name.NamespaceName)
+				.ThenBy (a => a.Name.LocalName)
+				.Select (a => hasSchemaInfo ? new XAttribute (a.Name, XExtensions.NormalizeValue (a.Value, a.GetSchemaInfo ()) ?? a.Value) : a);
+
+			var nodes = self.Nodes ()
+				.Where (n => !(n is XComment || n is XProcessingInstruction))
+				.Select (n => n is XElement ? (n as XElement).Normalize (hasSchemaInfo) : n);
+
+			var value = hasSchemaInfo ? XExtensions.NormalizeValue (self.Value, self.GetSchemaInfo ()) : null;
+
+			return new XElement (self.Name, attributes, value ?? nodes);
+		}
+
+		private static object NormalizeValue(string value, IXmlSchemaInfo schemaInfo)
+		{
+			var schemaType = schemaInfo == null ? null : schemaInfo.SchemaType;
+
+			switch (schemaType == null ? XmlTypeCode.None : schemaType.TypeCode)
+			{
+				case XmlTypeCode.Boolean:	return XmlConvert.ToBoolean (value);
+				case XmlTypeCode.DateTime:	return XmlConvert.ToDateTime (value, XmlDateTimeSerializationMode.RoundtripKind);
+				case XmlTypeCode.Decimal:	return XmlConvert.ToDecimal (value) / 1.0000000000000000000000000000m; // drops the trailing zeros
+				case XmlTypeCode.Double:	return XmlConvert.ToDouble (value);
+				case XmlTypeCode.Float:		return XmlConvert.ToSingle (value);
+				case XmlTypeCode.HexBinary:
+				case XmlTypeCode.Language:	return value.ToLowerInvariant ();
+				default:					return null;
+			}
+		}
+
+		private static bool IsSchemaLocation(XName name)
+		{
+			return name.NamespaceName == XmlSchema.InstanceNamespace
+				&& (name.LocalName == "schemaLocation" || name.LocalName == "noNamespaceSchemaLocation");
 		}
 
 		private static readonly XDeclaration DefaultDeclaration = new XDeclaration ("1.0", "utf-8", null);

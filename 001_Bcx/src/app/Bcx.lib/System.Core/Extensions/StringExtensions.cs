@@ -76,6 +76,11 @@ namespace Quanotra
 			return self.Where (s => !string.IsNullOrEmpty (s));
 		}
 
+		public static string Join(this IEnumerable<string> self, string separator)
+		{
+			return string.Join (separator, self);
+		}
+
 		public static IEnumerable<string> BestMatches(this IEnumerable<string> self, string regexPattern)
 		{
 			return self

@@ -136,6 +136,7 @@ namespace Quanotra
 		{
 			private readonly System.Threading.Mutex underlyingMutex;
 			private readonly bool createdNew;
+			private readonly FileStream lockFile;
 
 			public static Mutex OpenExisting(string name)
 			{
@@ -192,6 +193,11 @@ namespace Quanotra
 
 			public Mutex(bool initiallyOwned, string name, out bool createdNew)
 			{
+				if (Mono && !WinNT)
+				{
+					lockFile = LockFile(name, out createdNew);
+					return;
+				}
 				underlyingMutex = new System.Threading.Mutex(initiallyOwned, name, out createdNew);
 				this.createdNew = createdNew;
 			}
@@ -219,6 +225,12 @@ namespace Quanotra
 
 			public void Dispose()
 			{
+				if (underlyingMutex == null)
+				{
+					lockFile?.Unlock(0, 1);
+					lockFile?.Dispose();
+					return;
+				}
 				if (createdNew)
 				{
 					underlyingMutex.ReleaseMutex();
@@ -231,6 +243,28 @@ namespace Quanotra
 			{
 				this.underlyingMutex = underlyingMutex;
 				this.createdNew = createdNew;
+			}
+
+			/// <summary>
+			/// Under Mono on Unix a named mutex is private to its process: an exclusive lock on a file
+			/// named after the mutex in the temp folder stands in for it.
+			/// </summary>
+			private static FileStream LockFile(string name, out bool createdNew)
+			{
+				var path = Path.Combine(Path.GetTempPath(), string.Join("_", name.Split(Path.GetInvalidFileNameChars())) + ".lock");
+				var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+				try
+				{
+					stream.Lock(0, 1);
+					createdNew = true;
+					return stream;
+				}
+				catch (IOException)
+				{
+					stream.Dispose();
+					createdNew = false;
+					return null;
+				}
 			}
 		}
 

@@ -4,6 +4,7 @@ namespace Quanotra.Logging
 	{
 		None,
 		Daily,
+		PerDay = Daily,
 		Weekly
 	}
 }

@@ -1,0 +1,6 @@
+namespace Quanotra.ComponentModel
+{
+    public interface ITagSpace
+    {
+    }
+}
