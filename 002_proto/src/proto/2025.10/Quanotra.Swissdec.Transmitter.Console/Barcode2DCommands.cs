@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using Quanotra.Ch.Platform.Commands;
+using Quanotra.ConsoleUI;
 
 namespace Quanotra.Swissdec.Transmitter
 {
@@ -13,7 +15,17 @@ namespace Quanotra.Swissdec.Transmitter
 
 		protected override void Execute(Cabinet target)
 		{
-			throw new NotImplementedException ();
+			if (!this.Options.CaseSpecs.Any ())
+			{
+				throw new CommandLineException (this.Options, "Missing case specification (-c)");
+			}
+
+			var cases = this.Options.CaseSpecs.Select (target.GetCase).ToArray ();
+
+			foreach (var path in cases.SelectMany (c => Barcode2D.Write (this.Options, c.DeclarationPath)))
+			{
+				this.WriteLine (null, path);
+			}
 		}
 	}
 
@@ -33,7 +45,17 @@ namespace Quanotra.Swissdec.Transmitter
 
 		public void Execute()
 		{
-			throw new NotImplementedException ();
+			if (this.Options.Arguments.Count () != 1)
+			{
+				throw new CommandLineException (this.Options, "Expected one IN-DECLARATION-FILE");
+			}
+
+			var declarationPath = System.IO.Path.Combine (this.Options.CurrentWorkingDirectory, this.Options.Arguments.Single ());
+
+			foreach (var path in Barcode2D.Write (this.Options, declarationPath))
+			{
+				Con.WriteLine ("{0}", path);
+			}
 		}
 	}
 }
