@@ -1,4 +1,7 @@
 using System;
+using System.Globalization;
+using System.IO;
+using Newtonsoft.Json;
 using Quanotra.Ch.Platform.Commands;
 
 namespace Quanotra.Swissdec.Transmitter
@@ -13,8 +16,35 @@ namespace Quanotra.Swissdec.Transmitter
 
 		protected override void Execute(Engine target)
 		{
-			throw new NotImplementedException ();
+			var distributor = Distributor.Get (this.Options.Configuration);
+			var operand2    = this.Options.Operand2 ?? 1.00m;
+			var expected    = Math.Round (Operand1 * operand2, 2, MidpointRounding.AwayFromZero);
+			var culture     = (CultureInfo) CultureInfo.InvariantCulture.Clone ();
+
+			culture.NumberFormat.NumberDecimalSeparator = this.Options.DecimalSeparator;
+
+			this.WriteLine (null, "check {0}", distributor);
+
+			var result = distributor.CheckInteroperability (Operand1, operand2);
+			this.WriteLine (result == expected ? (ConsoleColor?) null : ConsoleColor.Red, string.Format (culture, "{0} x {1} = {2} (distributor), {3} (sd): {4}",
+				Operand1, operand2, result, expected, result == expected ? "match" : "MISMATCH"));
+
+			if (this.Options.StatusPath != null)
+			{
+				var path = Path.Combine (this.Options.CurrentWorkingDirectory, this.Options.StatusPath.Length == 0 ? this.CommandVerb + "1.json" : this.Options.StatusPath);
+				var status = new { Distributor = distributor.Url, Operand1, Operand2 = operand2, Result = result, Expected = expected, Match = result == expected };
+
+				File.WriteAllText (path, JsonConvert.SerializeObject (status, Formatting.Indented));
+			}
+
+			if (result != expected)
+			{
+				throw new InvalidOperationException ($"{distributor} computes {result}, sd {expected}");
+			}
 		}
+
+
+		private const decimal Operand1 = 1234.56m;
 	}
 
 }
