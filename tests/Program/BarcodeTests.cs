@@ -49,7 +49,7 @@ namespace Quanotra.Tests.Program
 			}
 		}
 
-		public static void AssertDecodesTo(string imagePath, string declarationPath, string employeeNumber)
+		internal static void AssertDecodesTo(string imagePath, string declarationPath, string employeeNumber)
 		{
 			var person = XDocument.Load (declarationPath).Descendants ()
 				.Single (e => e.Name.LocalName == "Person" && e.Elements ().Any (c => c.Name.LocalName == "EmployeeNumber" && c.Value == employeeNumber));
