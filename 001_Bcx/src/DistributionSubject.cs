@@ -24,26 +24,24 @@ namespace Quanotra.Reactive.Subjects
 
 		public void OnCompleted()
 		{
-			using (this.gate.Reader())
-			{
-				this.observers.ForEach(o => o.OnCompleted());
-			}
+			IObserver<T>[] observers;
 			using (this.gate.Writer())
 			{
+				observers = this.observers.ToArray();
 				this.observers.Clear();
 			}
+			Array.ForEach(observers, o => o.OnCompleted());
 		}
 
 		public void OnError(Exception error)
 		{
-			using (this.gate.Reader())
-			{
-				this.observers.ForEach(o => o.OnError(error));
-			}
+			IObserver<T>[] observers;
 			using (this.gate.Writer())
 			{
+				observers = this.observers.ToArray();
 				this.observers.Clear();
 			}
+			Array.ForEach(observers, o => o.OnError(error));
 		}
 
 		public void OnNext(T value)

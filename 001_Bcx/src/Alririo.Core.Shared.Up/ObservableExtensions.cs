@@ -64,7 +64,7 @@ namespace Quanotra
 			return observable
 				.SelectMany(t =>
 				{
-					return (t.Item1 == null)
+					return (t.Item2 != null)
 						? Observable.Throw<T>(t.Item2, scheduler)
 						: Observable.Return(t.Item1, scheduler);
 				});

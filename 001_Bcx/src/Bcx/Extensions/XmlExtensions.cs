@@ -136,7 +136,7 @@ namespace Quanotra
 			else
 			{
 				var clone			= self.CloneDeep();
-				clone.SetDeclaration(save);
+				clone.SetDeclaration((XmlDeclaration) clone.ImportNode(save, true));
 				return clone;
 			}
 		}

@@ -32,10 +32,10 @@ namespace Quanotra.Reactive
 
             Func<TSource, CancellationToken, TSource> ToRunFunc(Action<CancellationToken> a)
             {
-                return (_, ct) =>
+                return (s, ct) =>
                 {
                     a(ct);
-                    return default(TSource);
+                    return s;
                 };
             }
         }
@@ -111,7 +111,7 @@ namespace Quanotra.Reactive
 
 
             private readonly Func<TSource, CancellationToken, TSource> selector;
-            private readonly Subject<TSource> result = new Subject<TSource>();
+            private readonly AsyncSubject<TSource> result = new AsyncSubject<TSource>();
         }
 
         private class Selector<TResult> : ISelector, IObservable<Tuple<TResult, TSource>>
@@ -157,7 +157,7 @@ namespace Quanotra.Reactive
 
             private readonly Func<TSource, CancellationToken, TResult> resultSelector;
             private readonly Func<TResult, TSource, TSource> sourceSelector;
-            private readonly Subject<Tuple<TResult, TSource>> result = new Subject<Tuple<TResult, TSource>>();
+            private readonly AsyncSubject<Tuple<TResult, TSource>> result = new AsyncSubject<Tuple<TResult, TSource>>();
         }
 
         private interface ISelector
