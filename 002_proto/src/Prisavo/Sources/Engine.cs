@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reactive.Concurrency;
 
@@ -56,6 +57,53 @@ namespace Quanotra.Swissdec.Transmitter
                 case 1: return cabinets[0];
                 default: throw new InvalidOperationException ("Several cabinets are open, name one with -b" + OpenIds (cabinets));
             }
+        }
+
+        /// <summary>
+        /// Opens the folder of the command line (created if missing) as a cabinet, under its reference ID or the folder's name.
+        /// </summary>
+        public Cabinet Open(IEngineOpenCabinetOptions options)
+        {
+            if (options.Arguments.Count () != 1)
+            {
+                throw new CommandLineException (options, "One CAB-FOLDER expected");
+            }
+
+            if (options.ClientWipcHandle != IntPtr.Zero && Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                throw new ArgumentException ("--hwnd: WIPC runs on Windows only");
+            }
+
+            var folder = new DirectoryInfo (Path.Combine (options.CurrentWorkingDirectory, options.Arguments.Single ()).TrimEnd (Path.DirectorySeparatorChar));
+            var open = this.Cabinets.FirstOrDefault (c => c.Folder.FullName == folder.FullName);
+
+            if (open != null)
+            {
+                throw new InvalidOperationException ($"{folder.FullName} is open already as cabinet '{open.ReferenceId}'");
+            }
+
+            var cabinet = new Cabinet (this, options.CabinetReferenceId ?? folder.Name, folder, options);
+
+            try
+            {
+                this.Add (cabinet);
+            }
+            catch
+            {
+                cabinet.Dispose ();
+                throw;
+            }
+
+            cabinet.Log ($"Cabinet {cabinet.ReferenceId} opened, {cabinet.Cases.Count ()} case(s)");
+
+            return cabinet;
+        }
+
+        public void Close(Cabinet cabinet)
+        {
+            this.Remove (cabinet);
+            cabinet.Dispose ();
+            cabinet.Log ($"Cabinet {cabinet.ReferenceId} closed");
         }
 
         public bool Equals(IEntity other)

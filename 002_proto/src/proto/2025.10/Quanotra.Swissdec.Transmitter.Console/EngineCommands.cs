@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Quanotra.Ch.Platform.Commands;
 
 namespace Quanotra.Swissdec.Transmitter
@@ -13,7 +14,16 @@ namespace Quanotra.Swissdec.Transmitter
 
 		protected override void Execute(Engine target)
 		{
-			throw new NotImplementedException ();
+			var cabinet = CommandMistake.Check (this.Options, () => target.Open (this.Options));
+
+			this.WriteLine (ConsoleColor.Cyan, "{0} -- {1} open, {2} case(s).", this.CommandVerb, cabinet, cabinet.Cases.Count ());
+
+			cabinet.Complete (this.Options, this.Options.Run ? cabinet.Cases : Enumerable.Empty<Case> ());
+
+			if (this.Options.Wait)
+			{
+				cabinet.GetStates ().ForEach (line => this.WriteLine (null, "  {0}", line));
+			}
 		}
 	}
 
@@ -27,7 +37,11 @@ namespace Quanotra.Swissdec.Transmitter
 
 		protected override void Execute(Engine target)
 		{
-			throw new NotImplementedException ();
+			var cabinet = CommandMistake.Check (this.Options, () => target.OpenCabinet (this.Options.CabinetReferenceId));
+
+			target.Close (cabinet);
+
+			this.WriteLine (ConsoleColor.Cyan, "{0} -- {1} closed.", this.CommandVerb, cabinet);
 		}
 	}
 
