@@ -69,7 +69,7 @@ namespace Quanotra.Swissdec.Transmitter
                 throw new CommandLineException (options, "One CAB-FOLDER expected");
             }
 
-            if (options.ClientWipcHandle != IntPtr.Zero && Environment.OSVersion.Platform != PlatformID.Win32NT)
+            if (options.ClientWipcHandle != IntPtr.Zero && !Platform.WinNT)
             {
                 throw new ArgumentException ("--hwnd: WIPC runs on Windows only");
             }
