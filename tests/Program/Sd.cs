@@ -67,6 +67,25 @@ namespace Quanotra.Tests.Program
 			return this;
 		}
 
+		/// <summary>
+		/// Runs sd again until its output holds every one of those lines (e.g. "active\1:avs ResultAvailable"); fails after a minute.
+		/// </summary>
+		public Sd RunUntil(string[] lines, params string[] args)
+		{
+			var deadline = DateTime.UtcNow.AddMinutes (1);
+
+			while (!Array.TrueForAll (lines, this.Run (args).Output.Contains))
+			{
+				if (DateTime.UtcNow > deadline)
+				{
+					throw new TimeoutException ($"sd {string.Join (" ", args)} never gave {string.Join (", ", lines)}:\n{this.Output}");
+				}
+				System.Threading.Thread.Sleep (200);
+			}
+
+			return this;
+		}
+
 		public void Dispose()
 		{
 			this.Run ("exit");

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace Quanotra.Tests.Program
 {
@@ -18,19 +20,29 @@ namespace Quanotra.Tests.Program
 		{
 			var listener = new TcpListener (IPAddress.Loopback, 0);
 			listener.Start ();
-			var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+			this.port = ((IPEndPoint) listener.LocalEndpoint).Port;
 			listener.Stop ();
 
-			this.Url = $"http://127.0.0.1:{port}/release/SalaryDeclarationService";
-			this.process = Process.Start (new ProcessStartInfo ("mono", $"\"{ExePath}\" {port} {arguments}")
-			{
-				UseShellExecute        = false,
-				RedirectStandardOutput = true
-			});
-			this.process.StandardOutput.ReadLine ();
+			this.arguments = arguments;
+			this.Url = $"http://127.0.0.1:{this.port}/release/SalaryDeclarationService";
+			this.Start ();
 		}
 
 		public string Url { get; }
+
+		/// <summary>
+		/// The requests it answered, a line each (operation, receivers, answer or fault).
+		/// </summary>
+		public string[] Requests
+		{
+			get
+			{
+				lock (this.requests)
+				{
+					return this.requests.ToArray ();
+				}
+			}
+		}
 
 		/// <summary>
 		/// Points the server that this sd starts at the stand-in.
@@ -38,6 +50,15 @@ namespace Quanotra.Tests.Program
 		public void Setup(ProcessStartInfo startInfo)
 		{
 			startInfo.EnvironmentVariables["SD_DISTRIBUTOR_URL"] = this.Url;
+		}
+
+		/// <summary>
+		/// Stops it and starts a new one on the same port: it knows none of the jobs before.
+		/// </summary>
+		public void Restart()
+		{
+			this.Dispose ();
+			this.Start ();
 		}
 
 		public void Dispose()
@@ -50,6 +71,40 @@ namespace Quanotra.Tests.Program
 			this.process.Dispose ();
 		}
 
-		private readonly Process process;
+		private void Start()
+		{
+			// The first line says it listens; each next line is a request.
+			var started = new ManualResetEventSlim ();
+			this.process = new Process
+			{
+				StartInfo = new ProcessStartInfo ("mono", $"\"{ExePath}\" {this.port} {this.arguments}")
+				{
+					UseShellExecute        = false,
+					RedirectStandardOutput = true
+				}
+			};
+			this.process.OutputDataReceived += (_, e) =>
+			{
+				if (!started.IsSet)
+				{
+					started.Set ();
+				}
+				else if (e.Data != null)
+				{
+					lock (this.requests)
+					{
+						this.requests.Add (e.Data);
+					}
+				}
+			};
+			this.process.Start ();
+			this.process.BeginOutputReadLine ();
+			started.Wait ();
+		}
+
+		private readonly int port;
+		private readonly string arguments;
+		private readonly List<string> requests = new List<string> ();
+		private Process process;
 	}
 }

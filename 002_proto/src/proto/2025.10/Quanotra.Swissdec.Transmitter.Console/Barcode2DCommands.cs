@@ -20,7 +20,7 @@ namespace Quanotra.Swissdec.Transmitter
 				throw new CommandLineException (this.Options, "Missing case specification (-c)");
 			}
 
-			var cases = this.Options.CaseSpecs.Select (target.GetCase).ToArray ();
+			var cases = CommandMistake.Check (this.Options, () => this.Options.CaseSpecs.Select (target.GetCase).ToArray ());
 
 			foreach (var path in cases.SelectMany (c => Barcode2D.Write (this.Options, c.DeclarationPath)))
 			{
