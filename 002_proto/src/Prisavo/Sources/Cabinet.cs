@@ -20,7 +20,7 @@ namespace Quanotra.Swissdec.Transmitter
     /// </summary>
     public sealed class Cabinet : ICommandTarget
     {
-        public Cabinet(Engine engine, string referenceId, DirectoryInfo folder)
+        public Cabinet(Engine engine, string referenceId, DirectoryInfo folder, IEngineOpenCabinetOptions options)
         {
             this.Engine = engine;
             this.ReferenceId = referenceId;
@@ -30,11 +30,7 @@ namespace Quanotra.Swissdec.Transmitter
 
             folder.Create ();
             this.cases.AddRange (CaseFolders (this.Folder, Active).Select (f => new Case (this, f)));
-        }
 
-        public Cabinet(Engine engine, string referenceId, DirectoryInfo folder, IEngineOpenCabinetOptions options)
-            : this (engine, referenceId, folder)
-        {
             this.DefaultCaseSettings = options.DefaultCaseSettings;
             this.CompletionKind = options.CompletionKind;
             this.ResultIntegrationServiceKind = options.ResultIntegrationServiceKind;
@@ -51,10 +47,10 @@ namespace Quanotra.Swissdec.Transmitter
         public Engine Engine { get; }
         public string ReferenceId { get; }
         public DirectoryInfo Folder { get; }
-        public CaseSettings DefaultCaseSettings { get; } = new CaseSettings (Configuration.Debug);
-        public CompletionKind CompletionKind { get; } = CompletionKind.Manual;
-        public ResultIntegrationServiceKind ResultIntegrationServiceKind { get; } = ResultIntegrationServiceKind.Automatic;
-        public IScheduler Scheduler { get; } = TaskPoolScheduler.Default;
+        public CaseSettings DefaultCaseSettings { get; }
+        public CompletionKind CompletionKind { get; }
+        public ResultIntegrationServiceKind ResultIntegrationServiceKind { get; }
+        public IScheduler Scheduler { get; }
 
         public IEnumerable<Case> Cases
         {
@@ -385,7 +381,10 @@ namespace Quanotra.Swissdec.Transmitter
                 : Enumerable.Empty<DirectoryInfo> ();
         }
 
-        private static string StatusPath(IStatusCommandOptions options, int n)
+        /// <summary>
+        /// The n-th status file of -s: its path, else "./&lt;verb&gt;&lt;n&gt;.json", in the client's folder.
+        /// </summary>
+        internal static string StatusPath(IStatusCommandOptions options, int n)
         {
             var path = options.StatusPath == string.Empty ? $"{options.CommandVerb}{n}.json"
                 : options.StatusCount == 1 ? options.StatusPath

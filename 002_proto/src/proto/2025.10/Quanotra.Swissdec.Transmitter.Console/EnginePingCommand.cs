@@ -44,7 +44,7 @@ namespace Quanotra.Swissdec.Transmitter
 
 			if (this.Options.StatusPath != null)
 			{
-				var path = Path.Combine (this.Options.CurrentWorkingDirectory, this.Options.StatusPath.Length == 0 ? this.CommandVerb + "1.json" : this.Options.StatusPath);
+				var path = Cabinet.StatusPath (this.Options, 1);
 				var status = new
 				{
 					Distributor = distributor.Url,
