@@ -182,7 +182,7 @@ namespace Quanotra.Swissdec.DistributorStandIn
 					new XElement (Namespace + "Receiver", receiver.Name),
 					receiver.Declaration.DescendantsAndSelf ().Where (e => e.Name.LocalName == "Person").Select (person =>
 						new XElement (Namespace + "Employee",
-							new XElement (Namespace + "EmployeeNumber", (string) person.Elements ().FirstOrDefault (e => e.Name.LocalName == "EmployeeNumber"))))) : null);
+							new XElement (Namespace + "EmployeeNumber", (string) person.Elements ().Concat (person.Elements ().Where (e => e.Name.LocalName == "Particulars").Elements ()).FirstOrDefault (e => e.Name.LocalName == "EmployeeNumber"))))) : null);
 		}
 
 		private string StateOf(Receiver receiver)

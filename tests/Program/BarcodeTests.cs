@@ -12,7 +12,7 @@ namespace Quanotra.Tests.Program
 		public const string Declaration =
 			"<DeclareSalary xmlns='urn:test'><Staff>" +
 			"<Person><EmployeeNumber>1001</EmployeeNumber><Lastname>Müller</Lastname></Person>" +
-			"<Person><EmployeeNumber>1002</EmployeeNumber><Lastname>Jovanović</Lastname></Person>" +
+			"<Person><Particulars><EmployeeNumber>1002</EmployeeNumber><Lastname>Jovanović</Lastname></Particulars></Person>" +
 			"</Staff></DeclareSalary>";
 
 		[Theory]
@@ -52,7 +52,7 @@ namespace Quanotra.Tests.Program
 		internal static void AssertDecodesTo(string imagePath, string declarationPath, string employeeNumber)
 		{
 			var person = XDocument.Load (declarationPath).Descendants ()
-				.Single (e => e.Name.LocalName == "Person" && e.Elements ().Any (c => c.Name.LocalName == "EmployeeNumber" && c.Value == employeeNumber));
+				.Single (e => e.Name.LocalName == "Person" && e.Descendants ().Any (c => c.Name.LocalName == "EmployeeNumber" && c.Value == employeeNumber));
 
 			using (var bitmap = (Bitmap) Image.FromFile (imagePath))
 			{

@@ -20,7 +20,7 @@ namespace Quanotra.Swissdec.Transmitter
 		{
 			var employees = XDocument.Load (declarationPath).Descendants ()
 				.Where (e => e.Name.LocalName == "Person")
-				.Select (e => new { Person = e, Number = e.Elements ().FirstOrDefault (c => c.Name.LocalName == "EmployeeNumber")?.Value.Trim () })
+				.Select (e => new { Person = e, Number = e.Elements ().Concat (e.Elements ().Where (c => c.Name.LocalName == "Particulars").Elements ()).FirstOrDefault (c => c.Name.LocalName == "EmployeeNumber")?.Value.Trim () })
 				.Where (e => e.Number != null)
 				.ToArray ();
 
