@@ -69,9 +69,20 @@ namespace Quanotra.Tests.Program
 		{
 			using (var sd = new Sd ())
 			{
-				sd.RunWith (s => s.EnvironmentVariables["SD_TRACE_LISTENER"] = "log", "-h");
-				var log = Directory.GetFiles (sd.Folder, "swissdec-*.log").Single ();
-				Assert.Contains (">>>>>>>>>>>>>>>> Program.Main (-h)", File.ReadAllText (log));
+				var commands = new[] { new[] { "-h" }, new[] { "open", "cab" }, new[] { "status" }, new[] { "status", "-b", "cab" } };
+				foreach (var command in commands)
+				{
+					sd.RunWith (s => s.EnvironmentVariables["SD_TRACE_LISTENER"] = "log", command);
+				}
+
+				// The server and every client append to one file: each one's lines stand whole.
+				var trace = File.ReadAllText (Directory.GetFiles (sd.Folder, "swissdec-*.log").Single ());
+				Assert.Contains ("] >>>>>>>>>>>>>>>> Program.Main (!)\n", trace);
+				foreach (var command in commands.Select (c => string.Join (" ", c)))
+				{
+					Assert.Contains ($"] >>>>>>>>>>>>>>>> Program.Main ({command})\n", trace);
+					Assert.Contains ($"] <<<<<<<<<<<<<<<< Program.Main ({command})\n", trace);
+				}
 
 				sd.RunWith (s => s.EnvironmentVariables["SD_TRACE_LISTENER"] = "console.out", "-h");
 				Assert.Contains (">>>>>>>>>>>>>>>> Program.Main (-h)", sd.Output);

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace Quanotra.Logging
 {
@@ -21,12 +22,7 @@ namespace Quanotra.Logging
 		{
 			lock (this.gate)
 			{
-				if (this.NeedIndent)
-				{
-					this.WriteIndent();
-				}
-				this.GetWriter().Write(message);
-				this.FlushIfAutoFlush();
+				this.Append(message);
 			}
 		}
 
@@ -34,13 +30,8 @@ namespace Quanotra.Logging
 		{
 			lock (this.gate)
 			{
-				if (this.NeedIndent)
-				{
-					this.WriteIndent();
-				}
-				this.GetWriter().WriteLine(message);
+				this.Append(message + Environment.NewLine);
 				this.NeedIndent = true;
-				this.FlushIfAutoFlush();
 			}
 		}
 
@@ -48,7 +39,7 @@ namespace Quanotra.Logging
 		{
 			lock (this.gate)
 			{
-				this.writer?.Flush();
+				this.FlushPending();
 			}
 		}
 
@@ -58,25 +49,81 @@ namespace Quanotra.Logging
 			{
 				lock (this.gate)
 				{
-					this.writer?.Dispose();
-					this.writer = null;
+					this.FlushPending();
+					this.stream?.Dispose();
+					this.stream = null;
 				}
 			}
 			base.Dispose(disposing);
 		}
 
-		private TextWriter GetWriter()
+		private void Append(string text)
+		{
+			if (this.NeedIndent)
+			{
+				this.pending.Append(' ', this.IndentLevel * this.IndentSize);
+				this.NeedIndent = false;
+			}
+			this.pending.Append(text);
+
+			if (this.AutoFlush)
+			{
+				this.FlushPending();
+			}
+		}
+
+		/// <summary>
+		/// Appends the pending text at the end of the file while holding the file's first byte locked, as every
+		/// process writing to that file does: each one's text lands whole after the others'.
+		/// </summary>
+		private void FlushPending()
+		{
+			if (this.pending.Length == 0)
+			{
+				return;
+			}
+
+			var stream = this.GetStream();
+			var bytes = Encoding.GetBytes(this.pending.ToString());
+			this.pending.Clear();
+
+			while (true)
+			{
+				try
+				{
+					stream.Lock(0, 1);
+					break;
+				}
+				catch (IOException)
+				{
+					Thread.Sleep(1);
+				}
+			}
+
+			try
+			{
+				stream.Seek(0, SeekOrigin.End);
+				stream.Write(bytes, 0, bytes.Length);
+				stream.Flush();
+			}
+			finally
+			{
+				stream.Unlock(0, 1);
+			}
+		}
+
+		private FileStream GetStream()
 		{
 			var fileName = this.GetFileName();
 
-			if (this.writer == null || fileName != this.writerFileName)
+			if (this.stream == null || fileName != this.streamFileName)
 			{
-				this.writer?.Dispose();
-				this.writer = new StreamWriter(new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite), new UTF8Encoding(false));
-				this.writerFileName = fileName;
+				this.stream?.Dispose();
+				this.stream = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+				this.streamFileName = fileName;
 			}
 
-			return this.writer;
+			return this.stream;
 		}
 
 		private string GetFileName()
@@ -94,17 +141,12 @@ namespace Quanotra.Logging
 			}
 		}
 
-		private void FlushIfAutoFlush()
-		{
-			if (this.AutoFlush)
-			{
-				this.writer.Flush();
-			}
-		}
+		private static readonly Encoding Encoding = new UTF8Encoding(false);
 
 		private readonly string baseFileName;
 		private readonly object gate = new object();
-		private TextWriter writer;
-		private string writerFileName;
+		private readonly StringBuilder pending = new StringBuilder();
+		private FileStream stream;
+		private string streamFileName;
 	}
 }
