@@ -18,7 +18,7 @@ namespace Quanotra.Tests.Library
 			var certificate = Support.Certificate();
 			var message = XmlDocumentEx.Parse(SoapSecurityTests.Message);
 
-			var sent = message.ToSoap().Sign(certificate, SoapSecurityTests.Created).Encrypt(certificate);
+			var sent = message.ToSoap().Sign(certificate, DateTimeOffset.UtcNow).Encrypt(certificate);
 			Assert.Equal("Msg", message.DocumentElement.LocalName);
 			Assert.Empty(sent.GetElementsByTagName("Value", "urn:m"));
 
@@ -76,15 +76,17 @@ namespace Quanotra.Tests.Library
 	[Collection(Isolated.Name)]
 	public class SignatureCheckTests
 	{
-		[Fact]
-		public void WithSigCheckATamperedBodyIsRefused()
+		[Theory]
+		[InlineData("true")]
+		[InlineData(null)]
+		public void ATamperedBodyOrAnExpiredMessageIsRefused(string sigCheck)
 		{
 			var previous = Environment.GetEnvironmentVariable("SIG_CHECK");
-			Environment.SetEnvironmentVariable("SIG_CHECK", "true");
+			Environment.SetEnvironmentVariable("SIG_CHECK", sigCheck);
 			var domain = Support.NewDomain("sig-check");
 			try
 			{
-				Assert.Equal("intact accepted, tampered Tampered", Support.CreateIn<Checker>(domain).Run());
+				Assert.Equal("intact accepted, tampered Tampered, expired Expired", Support.CreateIn<Checker>(domain).Run());
 			}
 			finally
 			{
@@ -106,14 +108,21 @@ namespace Quanotra.Tests.Library
 
 				var tampered = signed.CloneDeep();
 				tampered.GetElementsByTagName("Value", "urn:m")[0].InnerText = "43";
+				var expired = XmlDocumentEx.Parse(SoapSecurityTests.Message).ToSoap().Sign(certificate, DateTimeOffset.UtcNow.AddHours(-1));
+
+				return "intact accepted, tampered " + Checker.Refusal(tampered, certificate) + ", expired " + Checker.Refusal(expired, certificate);
+			}
+
+			static string Refusal(XmlDocument message, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+			{
 				try
 				{
-					tampered.Unsign(certificate, true);
-					return "intact accepted, tampered accepted";
+					message.Unsign(certificate, true);
+					return "accepted";
 				}
 				catch (SignatureException e)
 				{
-					return "intact accepted, tampered " + e.Reason;
+					return e.Reason.ToString();
 				}
 			}
 		}

@@ -1,3 +1,4 @@
+using System.Linq;
 using Quanotra.Security;
 
 namespace Quanotra
@@ -164,7 +165,6 @@ namespace Quanotra
 					out string bodyId);
 
 				// Needed to be able to recover the exact same hash during signature verification on unsigning  
-				// Should not be an issue since signature check are disabled on Mono
 
 				if (Platform.Mono)
 				{
@@ -218,6 +218,7 @@ namespace Quanotra
 				if (shouldVerifySignature)
 				{
 					signedXml.VerifySignature (certificate);
+					signedXml.VerifySignedParts (source, xmlNamespaceManager, securityElement);
 				}
 
 				securityElement.ParentNode.RemoveChild (securityElement);
@@ -228,20 +229,10 @@ namespace Quanotra
 
 		static bool ShouldVerifySignature()
 		{
-			// Signature must be verifiable in light mode
-			// When verifying the signature we recompute the canonicalization method for the fourth time and it changes 
-			// each time due to cipher key randomness
-			// The idea behind using a canonization is to recreate a normalized xml with only the data needed to check signature integrity
-			// Since the canonization is not idempotent (even on the same machine) verifying the signature is impossible
 			string varname = System.Environment.GetEnvironmentVariable ("SIG_CHECK");
 			if (string.IsNullOrEmpty (varname))
 			{
-				if (Platform.Mono)
-				{
-					Quanotra.Diagnostics.TraceMT.WriteLine ("#### WARNING: skipping signature verification");
-				}
-
-				return !Platform.Mono;
+				return true;
 			}
 
 			Quanotra.Diagnostics.TraceMT.WriteLine ("#### SIG_CHECK={0}", varname);
@@ -256,6 +247,31 @@ namespace Quanotra
 			if (!signedXml.CheckSignature (certificate.PublicKey.Key))
 			{
 				throw new SignatureException (SignatureException.Reasons.Tampered, "Invalid signature");
+			}
+		}
+
+		/// Checks that the signature covers the message's own Body and Timestamp, and that the Timestamp has not expired.
+		static void VerifySignedParts(this System.Security.Cryptography.Xml.SignedXml signedXml, System.Xml.XmlDocument xmlMessage, System.Xml.XmlNamespaceManager xmlNamespaceManager, System.Xml.XmlElement securityElement)
+		{
+			var timestampElement = (System.Xml.XmlElement) securityElement.SelectSingleNode ("wsu:Timestamp", xmlNamespaceManager);
+
+			foreach (var signedElement in new[] { SoapExtensions.GetBodyNode (xmlMessage, xmlNamespaceManager), timestampElement })
+			{
+				string id = signedElement?.GetAttribute ("Id", UriConstant.XmlNamespaceUtility);
+
+				if (string.IsNullOrEmpty (id)
+					|| signedXml.GetIdElement (xmlMessage, id) != signedElement
+					|| !signedXml.SignedInfo.References.Cast<System.Security.Cryptography.Xml.Reference> ().Any (reference => reference.Uri == "#" + id))
+				{
+					throw new SignatureException (SignatureException.Reasons.Tampered, "Body or timestamp not signed");
+				}
+			}
+
+			System.Xml.XmlNode expiresElement = timestampElement.SelectSingleNode ("wsu:Expires", xmlNamespaceManager);
+
+			if (expiresElement == null || System.Xml.XmlConvert.ToDateTimeOffset (expiresElement.InnerText) <= System.DateTimeOffset.UtcNow)
+			{
+				throw new SignatureException (SignatureException.Reasons.Expired, "Expired message");
 			}
 		}
 

@@ -65,7 +65,7 @@ namespace Quanotra.Runtime.Remoting.Channels
         {
             var serverProvider = new BinaryServerFormatterSinkProvider
             {
-                TypeFilterLevel = TypeFilterLevel.Full
+                TypeFilterLevel = TypeFilterLevel.Low
             };
 
             var channel = new TcpChannel(properties, new BinaryClientFormatterSinkProvider(), serverProvider);
@@ -83,7 +83,7 @@ namespace Quanotra.Runtime.Remoting.Channels
             {
                 { "port", port },
                 { "name", this.ServiceFullName },
-                { "typeFilterLevel", TypeFilterLevel.Full },
+                { "typeFilterLevel", TypeFilterLevel.Low },
                 { "rejectRemoteRequests", true }
             };
         }

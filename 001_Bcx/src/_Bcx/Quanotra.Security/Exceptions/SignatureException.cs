@@ -43,7 +43,8 @@ namespace Quanotra.Security
 		public enum Reasons
 		{
 			Missing,
-			Tampered
+			Tampered,
+			Expired
 		}
 	}
 }

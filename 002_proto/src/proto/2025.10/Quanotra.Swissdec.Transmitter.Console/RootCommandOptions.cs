@@ -309,7 +309,7 @@ namespace Quanotra.Swissdec.Transmitter
 			output.WriteLine ("Environment:");
 			output.WriteLine ("  SD_TRACE_LISTENER          Trace listeners (default[;console.out;console.err;log]");
 			output.WriteLine ("  SSL_CHECK                  Verify certificates (true, false)");
-			output.WriteLine (string.Format ("  SIG_CHECK                  Verify signatures ({0})", Platform.Mono ? "false, true" : "true, false"));
+			output.WriteLine ("  SIG_CHECK                  Verify signatures (true, false)");
 		}
 
 		private void WriteParsingError(string message, TextWriter output)
