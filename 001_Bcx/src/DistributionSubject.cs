@@ -12,14 +12,17 @@ namespace Quanotra.Reactive.Subjects
 		public IDisposable Subscribe(IObserver<T> observer)
 		{
 			T item;
-			if (this.itemQueue.TryDequeue(out item))
+			lock (this.itemQueue)
 			{
-				observer.OnNext(item);
-				observer.OnCompleted();
-				return Disposable.Empty;
+				if (!this.itemQueue.TryDequeue(out item))
+				{
+					this.Enqueue(observer);
+					return Disposable.Create(() => this.Remove(observer));
+				}
 			}
-			this.Enqueue(observer);
-			return Disposable.Create(() => this.Remove(observer));
+			observer.OnNext(item);
+			observer.OnCompleted();
+			return Disposable.Empty;
 		}
 
 		public void OnCompleted()
@@ -46,16 +49,18 @@ namespace Quanotra.Reactive.Subjects
 
 		public void OnNext(T value)
 		{
-			var observer = this.Dequeue();
-			if (observer == null)
+			IObserver<T> observer;
+			lock (this.itemQueue)
 			{
-				this.itemQueue.Enqueue(value);
+				observer = this.Dequeue();
+				if (observer == null)
+				{
+					this.itemQueue.Enqueue(value);
+					return;
+				}
 			}
-			else
-			{
-				observer.OnNext(value);
-				observer.OnCompleted();
-			}
+			observer.OnNext(value);
+			observer.OnCompleted();
 		}
 
 		public void Dispose() 
@@ -82,17 +87,11 @@ namespace Quanotra.Reactive.Subjects
 		private IObserver<T> Dequeue()
 		{
 			IObserver<T> firstObserver = null;
-			using (gate.Reader())
+			using (this.gate.Writer())
 			{
 				if (observers.Count > 0)
 				{
 					firstObserver = this.observers[0];
-				}
-			}
-			if (firstObserver != null)
-			{
-				using (this.gate.Writer())
-				{
 					this.observers.RemoveAt(0);
 				}
 			}

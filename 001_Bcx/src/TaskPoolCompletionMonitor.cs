@@ -174,13 +174,17 @@ namespace Quanotra.Reactive
 			private Task<TResult> Run<TResult>(Func<CancellationToken, Task<TResult>> functionAsync, CancellationToken cancellationToken)
 			{
 				var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, this.CancellationToken);
-				return functionAsync(linkedSource.Token);
+				var task = functionAsync(linkedSource.Token);
+				task.ContinueWith(_ => linkedSource.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
+				return task;
 			}
 
 			private Task Run(Func<CancellationToken, Task> actionAsync, CancellationToken cancellationToken)
 			{
 				var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, this.CancellationToken);
-				return actionAsync(linkedSource.Token);
+				var task = actionAsync(linkedSource.Token);
+				task.ContinueWith(_ => linkedSource.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
+				return task;
 			}
 
 			private void Add(Guid key, PendingTask pendingTask)
@@ -228,10 +232,11 @@ namespace Quanotra.Reactive
 					this.task = task.ContinueWith(
 						antecedent =>
 						{
-							if (Interlocked.CompareExchange(ref this.shouldRegister, 0, 0) == 0)
+							if (Interlocked.Exchange(ref this.shouldRegister, 0) == 0)
 							{
 								monitor.Remove(key);
 							}
+							antecedent.GetAwaiter().GetResult();
 						}, TaskContinuationOptions.ExecuteSynchronously);
 				}
 
@@ -274,7 +279,7 @@ namespace Quanotra.Reactive
 						{
 							if (monitor.disposed == 0)
 							{
-								if (Interlocked.CompareExchange(ref this.shouldRegister, 0, 0) == 0)
+								if (Interlocked.Exchange(ref this.shouldRegister, 0) == 0)
 								{
 									monitor.Remove(key);
 								}

@@ -24,6 +24,12 @@ namespace Quanotra.Tests.Library
 			Assert.Equal(new[] { "ok" }, flaky.RetryWithBackoffStrategy(5, null, null, _ => TimeSpan.Zero).Wait(Support.Patience));
 			Assert.Equal(3, attempts);
 
+			var delays = new List<int>();
+			var retrying = Observable.Return("ok").RetryWithBackoffStrategy(2, null, null, n => { delays.Add(n); return TimeSpan.Zero; });
+			retrying.Wait(Support.Patience);
+			retrying.Wait(Support.Patience);
+			Assert.Empty(delays);
+
 			var frames = new[] { "a1", "b2", "a3" }.ToObservable(ImmediateScheduler.Instance).ToImmutableDictionary(s => s[0]).Wait(Support.Patience);
 			Assert.Equal(new[] { "a1", "a1 b2", "a3 b2" }, frames.Select(f => ReactiveTests.Show(f)));
 		}
@@ -59,11 +65,23 @@ namespace Quanotra.Tests.Library
 			Assert.Equal(new[] { 1, 2, 3 }, published.Wait(Support.Patience, published));
 			Assert.Equal(3, Observable.Range(1, 3, ImmediateScheduler.Instance).WaitLast(Support.Patience));
 			Assert.Equal("boom", Assert.Throws<InvalidOperationException>(() => Observable.Throw<int>(new InvalidOperationException("boom")).Wait(Support.Patience)).Message);
+			Assert.Throws<TimeoutException>(() => Observable.Never<int>().Wait(TimeSpan.FromMilliseconds(50)));
 
 			using (var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(50)))
 			{
 				Assert.ThrowsAny<OperationCanceledException>(() => Observable.Never<int>().Wait(Support.Patience, cancel.Token));
 			}
+		}
+
+		[Fact]
+		public void WaitOnDisposedWaitsForTheRunItStarted()
+		{
+			var runs = 0;
+			var source = Observable.Defer(() => Observable.Return(++runs));
+
+			source.SubscribeWaitOnDisposed((int x) => { }).Dispose();
+
+			Assert.Equal(1, runs);
 		}
 
 		[Fact]
@@ -166,6 +184,23 @@ namespace Quanotra.Tests.Library
 		}
 
 		[Fact]
+		public void QueueRunsEachSelectorOnceWhoeverSubscribes()
+		{
+			var queue = ReactiveQueue.Create(10);
+			Assert.Equal(11, queue.SelectAsync<int>((s, ct) => s + 1).WaitLast(Support.Patience));
+
+			var first = new BlockingStates(queue);
+			var second = new BlockingStates(queue);
+			var runs = 0;
+			queue.SelectAsync<int>((s, ct) => { Interlocked.Increment(ref runs); return s * 2; });
+
+			Assert.Equal(22, first.Next(Support.Patience));
+			Assert.Equal(22, second.Next(Support.Patience));
+			Assert.False(first.Next(TimeSpan.FromMilliseconds(100)).HasValue);
+			Assert.Equal(1, runs);
+		}
+
+		[Fact]
 		public void DistributionGivesEachItemToOneSubscriberAndKeepsTheRest()
 		{
 			var subject = new DistributionSubject<int>();
@@ -183,6 +218,21 @@ namespace Quanotra.Tests.Library
 		}
 
 		[Fact]
+		public void DistributionServesEveryItemOnceWhileSubscribersAndItemsRace()
+		{
+			const int count = 50000;
+			var subject = new DistributionSubject<int>();
+			var received = new System.Collections.Concurrent.ConcurrentQueue<int>();
+
+			var subscribing = Task.Run(() => { for (var i = 0; i < count; i++) subject.Subscribe((int x) => received.Enqueue(x)); });
+			var evens = Task.Run(() => { for (var i = 0; i < count; i += 2) subject.OnNext(i); });
+			var odds = Task.Run(() => { for (var i = 1; i < count; i += 2) subject.OnNext(i); });
+
+			Assert.True(Task.WaitAll(new[] { subscribing, evens, odds }, Support.Patience));
+			Assert.Equal(Enumerable.Range(0, count), received.OrderBy(x => x));
+		}
+
+		[Fact]
 		public void DistributionCompletesSubscribersBehindOperators()
 		{
 			var subject = new DistributionSubject<int>();
@@ -195,9 +245,11 @@ namespace Quanotra.Tests.Library
 		}
 
 		[Fact]
-		public void WaitableMonitorCompletesAfterDisposeOnceItsTasksEnd()
+		public void WaitableMonitorPassesErrorsOnAndCompletesAfterDisposeOnceItsTasksEnd()
 		{
 			var monitor = TaskPoolCompletionMonitor.Create(TaskPoolCompletionMonitorKind.Waitable);
+			Assert.Throws<InvalidOperationException>(() => monitor.StartAsync(async ct => { await Task.Yield(); throw new InvalidOperationException(); }).Wait(Support.Patience));
+
 			var cancelled = new ManualResetEventSlim();
 			var completed = new ManualResetEventSlim();
 			monitor.StartAsync(async ct =>

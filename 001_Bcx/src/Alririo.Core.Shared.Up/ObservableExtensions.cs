@@ -30,44 +30,47 @@ namespace Quanotra
 				throw new ArgumentNullException("retryStrategy", "Retry strategy should not be null if retry count is specified and not zero");
 			}
 
-			var attempt = 0;
-
-			IObservable<Tuple<T, Exception>> observable = Observable.Defer(
-				() =>
-				{
-					var currentAttempt = attempt++;
-
-					return (currentAttempt == 0 ? self : self.DelaySubscription(retryStrategy(attempt), scheduler))
-						.Select(item => Tuple.Create(item, (Exception)null))
-						.Catch((Exception e) =>
-						{
-							e = toBusinessError(e);
-
-							if (isBusinessError(e) == false)
-							{
-								return Observable.Throw<Tuple<T, Exception>>(e, scheduler);
-							}
-							else
-							{
-								return Observable.Return(Tuple.Create(default(T), e), scheduler);
-							}
-						});
-				});
-
-			if (retryStrategy != null)
+			return Observable.Defer(() =>
 			{
-				observable = (retryCount != null) ?
-					observable.Retry(retryCount.Value) :
-					observable.Retry();
-			}
+				var attempt = 0;
 
-			return observable
-				.SelectMany(t =>
+				IObservable<Tuple<T, Exception>> observable = Observable.Defer(
+					() =>
+					{
+						var currentAttempt = attempt++;
+
+						return (currentAttempt == 0 ? self : self.DelaySubscription(retryStrategy(attempt), scheduler))
+							.Select(item => Tuple.Create(item, (Exception)null))
+							.Catch((Exception e) =>
+							{
+								e = toBusinessError(e);
+
+								if (isBusinessError(e) == false)
+								{
+									return Observable.Throw<Tuple<T, Exception>>(e, scheduler);
+								}
+								else
+								{
+									return Observable.Return(Tuple.Create(default(T), e), scheduler);
+								}
+							});
+					});
+
+				if (retryStrategy != null)
 				{
-					return (t.Item2 != null)
-						? Observable.Throw<T>(t.Item2, scheduler)
-						: Observable.Return(t.Item1, scheduler);
-				});
+					observable = (retryCount != null) ?
+						observable.Retry(retryCount.Value) :
+						observable.Retry();
+				}
+
+				return observable
+					.SelectMany(t =>
+					{
+						return (t.Item2 != null)
+							? Observable.Throw<T>(t.Item2, scheduler)
+							: Observable.Return(t.Item1, scheduler);
+					});
+			});
 		}
 
 		/// <summary>
@@ -704,32 +707,38 @@ namespace Quanotra
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self)
 		{
-			return self.CreateWaitingDisposable(self.Subscribe());
+			var shared = self.Replay(1).AutoConnect();
+			return shared.CreateWaitingDisposable(shared.Subscribe());
 		}
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, IObserver<T> observer)
 		{
-			return self.CreateWaitingDisposable(self.Subscribe(observer));
+			var shared = self.Replay(1).AutoConnect();
+			return shared.CreateWaitingDisposable(shared.Subscribe(observer));
 		}
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, Action<T> onNext)
 		{
-			return self.CreateWaitingDisposable(self.Subscribe(onNext));
+			var shared = self.Replay(1).AutoConnect();
+			return shared.CreateWaitingDisposable(shared.Subscribe(onNext));
 		}
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, Action<T> onNext, Action onCompleted)
 		{
-			return self.CreateWaitingDisposable(self.Subscribe(onNext, onCompleted));
+			var shared = self.Replay(1).AutoConnect();
+			return shared.CreateWaitingDisposable(shared.Subscribe(onNext, onCompleted));
 		}
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, Action<T> onNext, Action<Exception> onError)
 		{
-			return self.CreateWaitingDisposable(self.Subscribe(onNext, onError));
+			var shared = self.Replay(1).AutoConnect();
+			return shared.CreateWaitingDisposable(shared.Subscribe(onNext, onError));
 		}
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, Action<T> onNext, Action<Exception> onError, Action onCompleted)
 		{
-			return self.CreateWaitingDisposable(self.Subscribe(onNext, onError, onCompleted));
+			var shared = self.Replay(1).AutoConnect();
+			return shared.CreateWaitingDisposable(shared.Subscribe(onNext, onError, onCompleted));
 		}
 
 		public static IDisposable CreateWaitingDisposable<T>(this IObservable<T> self, IDisposable subscription)
@@ -998,7 +1007,10 @@ namespace Quanotra
 							disposable.Add(beforeWait());
 						}
 
-						wait(completed, timeout, cancellationToken);
+						if (!wait(completed, timeout, cancellationToken))
+						{
+							throw new TimeoutException();
+						}
 					}
 					catch (Exception error)
 					{

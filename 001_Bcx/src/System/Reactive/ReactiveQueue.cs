@@ -21,7 +21,9 @@ namespace Quanotra.Reactive
                 .Zip(gate, (selector, _) => selector.Run(this.sourceRef, monitor))
                 .Flatten();
 
-            this.stream = selectedSource.Do(_ => this.feedback.OnNext(Unit.Default));
+            var stream = selectedSource.Do(_ => this.feedback.OnNext(Unit.Default)).Publish();
+            stream.Connect();
+            this.stream = stream;
         }
 
         public IObservable<Unit> SelectAsync(Action<CancellationToken> action)
