@@ -23,6 +23,8 @@ namespace Quanotra.Tests.Library
 				var moved = new FileInfo(temp["b.txt"]).MoveSafe(copy.FullName, true);
 				Assert.Equal("B", File.ReadAllText(moved.FullName));
 				Assert.False(File.Exists(temp["b.txt"]));
+				new FileInfo(temp["missing.txt"]).MoveSafe(moved.FullName, true);
+				Assert.Equal("B", File.ReadAllText(moved.FullName));
 
 				Assert.False(moved.DeleteSafe().Exists);
 				Assert.True(new DirectoryInfo(temp.Info.GetSubpath("c/d")).EnsureExists().Exists);

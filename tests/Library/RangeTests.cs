@@ -22,7 +22,7 @@ namespace Quanotra.Tests.Library
 			Assert.True(range.CompareTo(Range.Create(2, 4)) > 0);
 
 			Assert.Equal("[1..4)", Range.Create(Range.Create(1), Range.Create(2), Range.Create(3)).ToString());
-			Assert.Equal("[5..10)", new[] { Range.Create(1, 10), Range.Create(5, 20), Range.Create(7, 30) }.Intersect().ToString());
+			Assert.Equal("[7..10)", new[] { Range.Create(1, 10), Range.Create(5, 20), Range.Create(7, 30) }.Intersect().ToString());
 		}
 
 		[Theory]

@@ -69,12 +69,12 @@ namespace Quanotra.Tests.Library
 		}
 
 		[Theory]
-		[InlineData(null, "<")]
-		[InlineData("utf-8", "<")]
-		[InlineData("utf-16", "<\0")]
-		public void SaveNoBomKeepsTheDeclaredEncodingWithoutPreamble(string encoding, string start)
+		[InlineData("", "<")]
+		[InlineData("<?xml version='1.0'?>", "<")]
+		[InlineData("<?xml version='1.0' encoding='utf-8'?>", "<")]
+		[InlineData("<?xml version='1.0' encoding='utf-16'?>", "<\0")]
+		public void SaveNoBomKeepsTheDeclaredEncodingWithoutPreamble(string declaration, string start)
 		{
-			var declaration = encoding == null ? string.Empty : "<?xml version='1.0' encoding='" + encoding + "'?>";
 			var text = declaration + "<a>é</a>";
 
 			using (var temp = new TempDir())
@@ -101,6 +101,17 @@ namespace Quanotra.Tests.Library
 			Assert.Null(document.Declaration);
 			Assert.Equal("utf-8", xml.EnsureDeclaration().GetDeclaration().Encoding);
 			Assert.Null(xml.GetDeclaration());
+		}
+
+		[Fact]
+		public void DeclarationsGoFirstAndDefaultsComeFromAnyDocument()
+		{
+			var commented = XmlDocumentEx.Parse("<!--c--><a/>");
+			var standalone = XmlDocumentEx.Parse("<?xml version='1.0' encoding='utf-16' standalone='yes'?><b/>").GetDeclaration();
+
+			Assert.Equal("utf-8", commented.EnsureDeclaration().GetDeclaration().Encoding);
+			Assert.Equal("utf-16", XmlDocumentEx.Parse("<a/>").EnsureDeclarationMutable(standalone).GetDeclaration().Encoding);
+			Assert.Equal("utf-16", XmlDocumentEx.Parse("<a/>").ToXDocument(new XDeclaration("1.0", "utf-16", null)).Declaration.Encoding);
 		}
 	}
 }

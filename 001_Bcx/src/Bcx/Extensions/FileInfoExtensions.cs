@@ -233,7 +233,7 @@ namespace Quanotra
 				}
 				else
 				{
-					if (overwrite)
+					if (overwrite && source.Exists)
 					{
 						if (File.Exists(destinationPath))
 						{

@@ -86,6 +86,10 @@ namespace Quanotra
 				{
 					document.Declaration	= declaration.ToXDeclaration();
 				}
+				else if (defaultDeclaration != null)
+				{
+					document.Declaration	= defaultDeclaration;
+				}
 				
 				return document;
 			}
@@ -95,7 +99,7 @@ namespace Quanotra
 		GetEncoding(this XmlDocument self, bool encoderShouldEmitBom = true, Encoding defaultEncoding = null)
 		{
 			var d				= self.GetDeclaration();
-			var e				= d != null
+			var e				= !string.IsNullOrEmpty(d?.Encoding)
 								? Encoding.GetEncoding(d.Encoding)
 								: defaultEncoding ?? Encoding.UTF8;
 			return encoderShouldEmitBom
@@ -119,7 +123,7 @@ namespace Quanotra
 			
 			if (declaration != null)
 			{
-				self.InsertBefore(declaration, self.DocumentElement);
+				self.PrependChild(declaration);
 			}
 		}
 		
@@ -153,7 +157,7 @@ namespace Quanotra
 			}
 			else
 			{
-				self.SetDeclaration(save);
+				self.SetDeclaration((XmlDeclaration) self.ImportNode(save, true));
 				return self;
 			}
 		}

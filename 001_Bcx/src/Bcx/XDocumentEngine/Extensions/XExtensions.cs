@@ -126,7 +126,7 @@ namespace Quanotra
 			if (declaration != null)
 			{
 				var dn = doc.CreateXmlDeclaration (declaration.Version, declaration.Encoding, declaration.Standalone);
-				doc.InsertBefore (dn, doc.DocumentElement);
+				doc.PrependChild (dn);
 			}
 
 			return doc;

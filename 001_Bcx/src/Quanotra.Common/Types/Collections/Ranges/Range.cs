@@ -76,7 +76,7 @@ namespace Quanotra
 				var skipped = ranges.Skip(1); // intersect with remainder of list
 				if (skipped.Any())
 				{
-					return range.Intersect(Create(skipped));
+					return range.Intersect(Intersect(skipped));
 				}
 				return range;
 			}
