@@ -46,6 +46,22 @@ namespace Quanotra.Tests.Library
 			}
 		}
 
+		[Fact]
+		public void NamedMutexIsReleasedOnDisposeOnlyWhileOwned()
+		{
+			var name = "sd-test-" + Guid.NewGuid().ToString("N");
+
+			using (new Platform.Mutex(false, name, out var created, new System.Security.AccessControl.MutexSecurity()))
+			{
+				Assert.True(created);
+			}
+
+			using (var mutex = new Platform.Mutex(true, name, out var created, new System.Security.AccessControl.MutexSecurity()))
+			{
+				mutex.ReleaseMutex();
+			}
+		}
+
 		static ChannelFactory Factory(bool tcp, string name, int port)
 		{
 			return tcp ? (ChannelFactory) new TcpChannelFactory(name, "1.0", port, "127.0.0.1") : new IpcChannelFactory(name, "1.0", "echo");

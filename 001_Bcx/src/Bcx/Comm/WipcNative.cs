@@ -18,7 +18,7 @@ namespace Quanotra.Runtime.Remoting.Channels.Wipc
 			var alloc = new Func<string, Tuple<int, IntPtr>>(v =>
 			{
 				var pV = Marshal.StringToHGlobalAnsi(v);
-				var r = Encoding.ASCII.GetByteCount(v) + 1;
+				var r = Encoding.Default.GetByteCount(v) + 1;
 				return Tuple.Create(r, pV);
 			});
 			return Send(targetWnd, senderWnd, value, timeout, alloc);
@@ -95,6 +95,10 @@ namespace Quanotra.Runtime.Remoting.Channels.Wipc
 			finally
 			{
 				MarshalEx.IntPtrFree(ref pCds);
+				if (!(value is string))
+				{
+					Marshal.DestroyStructure(pV, value.GetType());
+				}
 				MarshalEx.IntPtrFree(ref pV);
 			}
 		}

@@ -7,7 +7,7 @@ namespace Quanotra
 		public static Uri
 		AppendParametersToQueryString(this Uri uri, IDictionary<string, string> parametersToAppend)
 		{
-			var s = uri.AbsoluteUri;
+			var s = uri.GetLeftPart(UriPartial.Query);
 			if (s.EndsWith("?"))
 			{
 				s = s.Substring(0, s.Length - 1);
@@ -25,7 +25,7 @@ namespace Quanotra
 				first		= false;
 			}
 
-			return new Uri(s + add);
+			return new Uri(s + add + uri.Fragment);
 		}
 	}
 }

@@ -36,7 +36,7 @@ namespace Quanotra
             return Observable.Create<T>(observer =>
             {
                 sourceName = sourceName ?? typeof(T).Name;
-                observerName = observerName ?? observer.GetType().Name;
+                var subscriberName = observerName ?? observer.GetType().Name;
 
                 printSelector = printSelector ?? (x => x.SurrogateNull().ToStringInline(maxPrintLength));
 
@@ -46,11 +46,11 @@ namespace Quanotra
                 {
                     if (onSubscribe == null)
                     {
-                        TraceMT.WriteLine("{0} >> {1}", sourceName, observerName);
+                        TraceMT.WriteLine("{0} >> {1}", sourceName, subscriberName);
                     }
                     else
                     {
-                        TraceMT.WriteLine("{0} >> {1} -- {2}", sourceName, observerName, onSubscribe(observer));
+                        TraceMT.WriteLine("{0} >> {1} -- {2}", sourceName, subscriberName, onSubscribe(observer));
                     }
                 }
                 catch (Exception e)
@@ -129,16 +129,16 @@ namespace Quanotra
                         {
                             if (onUnsubscribe == null)
                             {
-                                TraceMT.WriteLine("{0} << {1}", sourceName, observerName);
+                                TraceMT.WriteLine("{0} << {1}", sourceName, subscriberName);
                             }
                             else
                             {
-                                TraceMT.WriteLine("{0} << {1} -- {2}", sourceName, observerName, onUnsubscribe(observer));
+                                TraceMT.WriteLine("{0} << {1} -- {2}", sourceName, subscriberName, onUnsubscribe(observer));
                             }
                         }
                         catch (Exception e)
                         {
-                            TraceMT.WriteLine("{0} << {1} -- {2}", sourceName, observerName, e);
+                            TraceMT.WriteLine("{0} << {1} -- {2}", sourceName, subscriberName, e);
                         }
                     }));
             });
@@ -154,7 +154,7 @@ namespace Quanotra
             return Observable.Create<IObservable<T>>(o =>
             {
                 sourceName = sourceName ?? typeof(T).Name;
-                observerName = observerName ?? o.GetType().Name;
+                var subscriberName = observerName ?? o.GetType().Name;
                 nestedPrefix = nestedPrefix ?? sourceName.Substring(0, Math.Min(3, sourceName.Length));
                 printSelector = printSelector ?? (x => x);
 
@@ -163,7 +163,7 @@ namespace Quanotra
 
                 var nestedSubscription = new SerialDisposable();
 
-                TraceMT.WriteLine("{0} >> {1}", sourceName, observerName);
+                TraceMT.WriteLine("{0} >> {1}", sourceName, subscriberName);
 
                 var sourceSubscription = source.Subscribe(nested =>
                 {
@@ -186,7 +186,7 @@ namespace Quanotra
                     o.OnCompleted();
                 });
 
-                return new CompositeDisposable(sourceSubscription, nestedSubscription, Disposable.Create(() => TraceMT.WriteLine("{0} << {1}", sourceName, observerName)));
+                return new CompositeDisposable(sourceSubscription, nestedSubscription, Disposable.Create(() => TraceMT.WriteLine("{0} << {1}", sourceName, subscriberName)));
             });
         }
 
@@ -198,13 +198,13 @@ namespace Quanotra
             return Observable.Create<T>(o =>
             {
                 sourceName = sourceName ?? typeof(T).Name;
-                observerName = observerName ?? o.GetType().Name;
+                var subscriberName = observerName ?? o.GetType().Name;
 
-                TraceMT.WriteLine("{0} >> {1}", sourceName, observerName);
+                TraceMT.WriteLine("{0} >> {1}", sourceName, subscriberName);
 
                 var sourceSubscription = source.Subscribe(o.OnNext, o.OnError, o.OnCompleted);
 
-                return new CompositeDisposable(sourceSubscription, Disposable.Create(() => TraceMT.WriteLine("{0} << {1}", sourceName, observerName)));
+                return new CompositeDisposable(sourceSubscription, Disposable.Create(() => TraceMT.WriteLine("{0} << {1}", sourceName, subscriberName)));
             });
         }
 

@@ -66,7 +66,7 @@ namespace Quanotra.ComponentModel
 
         public override int GetHashCode()
         {
-            return this.Value.GetHashCode() ^ this.Revision.GetHashCode();
+            return this.Value.GetHashCode() ^ Range.GetHashCodeSafe(this.Revision);
         }
 
         public override bool Equals(object obj)
@@ -76,7 +76,7 @@ namespace Quanotra.ComponentModel
 
         public bool Equals(RTag<TEnum> other)
         {
-            return this.Value.Equals(other.Value) && this.Revision.Equals(other.Revision);
+            return this.Value.Equals(other.Value) && object.Equals(this.Revision, other.Revision);
         }
 
         public readonly IRange Revision;

@@ -48,7 +48,7 @@ namespace Quanotra.Runtime.Remoting.Channels.Wipc
             (
                 from response in Observable
                     .Defer(() => Observable.Return(listenerFactory(), responseScheduler))
-                    .SelectMany(responseListener => self.WipcSend(targetWnd, responseListener, timeout))
+                    .SelectMany(responseListener => self.WipcSend(targetWnd, responseListener, timeout).Finally(responseListener.Dispose))
                 select response
             );
         }

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 
+using Quanotra.Diagnostics;
 using Quanotra.Win32;
 
 namespace Quanotra.Runtime.Remoting.Channels.Wipc
@@ -99,7 +100,7 @@ namespace Quanotra.Runtime.Remoting.Channels.Wipc
 
             protected override string Marshal(Win32Native.COPYDATASTRUCT cds)
             {
-                return System.Runtime.InteropServices.Marshal.PtrToStringAnsi (cds.lpData, cds.cbData);
+                return System.Runtime.InteropServices.Marshal.PtrToStringAnsi (cds.lpData, cds.cbData - 1);
             }
         }
 
@@ -110,6 +111,7 @@ namespace Quanotra.Runtime.Remoting.Channels.Wipc
             {
                 this.OnCopyData (m.WParam, m.LParam);
                 m.Result = new IntPtr (1);
+                return;
             }
 
             base.WndProc (ref m);
@@ -127,7 +129,7 @@ namespace Quanotra.Runtime.Remoting.Channels.Wipc
             }
             catch (Exception e)
             {
-                this.receivedMessages.OnError (e);
+                TraceMT.WriteLine (e);
             }
         }
     }

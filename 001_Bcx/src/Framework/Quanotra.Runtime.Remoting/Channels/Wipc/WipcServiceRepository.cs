@@ -111,7 +111,7 @@ namespace Quanotra.Runtime.Remoting.Services.Wipc
             {
                 if (WipcServiceRepository.synchronizationContext != null)
                 {
-                    WipcServiceRepository.synchronizationContext.Send (_ => Application.Exit(), null);
+                    WipcServiceRepository.synchronizationContext.Send (_ => Application.ExitThread(), null);
                     WipcServiceRepository.synchronizationContext = null;
                 }
             }

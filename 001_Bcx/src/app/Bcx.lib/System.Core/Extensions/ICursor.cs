@@ -27,8 +27,8 @@ namespace Quanotra
 
         public void Reset()
         {
-            this.AtEnd = false;
             this.inner.Reset ();
+            this.AtEnd = !this.inner.MoveNext ();
         }
 
         #endregion

@@ -39,13 +39,13 @@ namespace Quanotra
 		public static readonly bool VistaAndHigher = WinNT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 0;
 
 		public static readonly bool Win7 = WinNT && Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1;
-		public static readonly bool Win7AndHigher = WinNT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 1;
+		public static readonly bool Win7AndHigher = WinNT && Environment.OSVersion.Version >= new Version (6, 1);
 
 		public static readonly bool Win8 = WinNT && Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 2;
-		public static readonly bool Win8AndHigher = WinNT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2;
+		public static readonly bool Win8AndHigher = WinNT && Environment.OSVersion.Version >= new Version (6, 2);
 
 		public static readonly bool Win81 = WinNT && Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 3;
-		public static readonly bool Win81AndHigher = WinNT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 3;
+		public static readonly bool Win81AndHigher = WinNT && Environment.OSVersion.Version >= new Version (6, 3);
 
 		public static IDisposable Initialize()
 		{
@@ -135,7 +135,7 @@ namespace Quanotra
 		public class Mutex : IDisposable
 		{
 			private readonly System.Threading.Mutex underlyingMutex;
-			private readonly bool createdNew;
+			private bool owned;
 			private readonly FileStream lockFile;
 
 			public static Mutex OpenExisting(string name)
@@ -199,13 +199,13 @@ namespace Quanotra
 					return;
 				}
 				underlyingMutex = new System.Threading.Mutex(initiallyOwned, name, out createdNew);
-				this.createdNew = createdNew;
+				this.owned = initiallyOwned && createdNew;
 			}
 
 			public Mutex(bool initiallyOwned, string name, out bool createdNew, MutexSecurity mutexSecurity)
 			{
 				underlyingMutex = new System.Threading.Mutex(initiallyOwned, name, out createdNew, mutexSecurity);
-				this.createdNew = createdNew;
+				this.owned = initiallyOwned && createdNew;
 			}
 
 			public MutexSecurity GetAccessControl()
@@ -221,6 +221,7 @@ namespace Quanotra
 			public void ReleaseMutex()
 			{
 				underlyingMutex.ReleaseMutex();
+				owned = false;
 			}
 
 			public void Dispose()
@@ -231,7 +232,7 @@ namespace Quanotra
 					lockFile?.Dispose();
 					return;
 				}
-				if (createdNew)
+				if (owned)
 				{
 					underlyingMutex.ReleaseMutex();
 				}
@@ -242,7 +243,7 @@ namespace Quanotra
 			private Mutex(System.Threading.Mutex underlyingMutex, bool createdNew)
 			{
 				this.underlyingMutex = underlyingMutex;
-				this.createdNew = createdNew;
+				this.owned = createdNew;
 			}
 
 			/// <summary>
