@@ -100,11 +100,16 @@ namespace Quanotra.Tests.Program
 			{
 				sd.Run ("open", "cab", "-b", "B");
 				sd.Run ("create", "decl.xml", "-r", "avs");
+				sd.Run ("create", "decl.xml", "-r", "fak");
 
-				sd.Run ("barcode", "-b", "B", "-c", "active/1");
+				sd.Run ("barcode", "-b", "B", "-c", "active/1", "-c", "active/2", "-o", "out/emp");
 				Assert.Equal (0, sd.ExitCode);
-				AssertDecode (sd, "1001");
-				AssertDecode (sd, "1002");
+				foreach (var caseNumber in new[] { "1", "2" })
+				{
+					AssertDecode (sd, caseNumber, "1001");
+					AssertDecode (sd, caseNumber, "1002");
+				}
+				Assert.False (Directory.Exists (sd["out"]));
 
 				sd.Run ("barcode", "-b", "B", "-c", "active\\9");
 				Assert.NotEqual (0, sd.ExitCode);
@@ -215,9 +220,9 @@ namespace Quanotra.Tests.Program
 			return JObject.Parse (File.ReadAllText (statusPath))["Cases"];
 		}
 
-		private static void AssertDecode(Sd sd, string employeeNumber)
+		private static void AssertDecode(Sd sd, string caseNumber, string employeeNumber)
 		{
-			var image = sd[$"cab/active/1/declaration-{employeeNumber}.bmp"];
+			var image = sd[$"cab/active/{caseNumber}/declaration-{employeeNumber}.bmp"];
 
 			Assert.Contains (image, sd.Output);
 			BarcodeTests.AssertDecodesTo (image, sd["decl.xml"], employeeNumber);

@@ -51,13 +51,13 @@ namespace Quanotra.Swissdec.Transmitter
                 this.eventBus.Dispose ();
                 this.repositories.Dispose ();
                 using (var done = new ManualResetEvent (false))
-                {
-                    this.repositories
+                using (this.repositories
                         .SubscribeOn (TaskPoolScheduler.Default)
                         .Subscribe (
                             (Exception e) => done.Set (),
                             () => done.Set ()
-                        );
+                        ))
+                {
                     done.WaitOne (TimeSpan.FromSeconds (5));
                 }
                 this.dispatcher.Dispose ();

@@ -55,7 +55,7 @@ namespace Quanotra.Swissdec.Transmitter
 
 		private static string GetImagePath(IBarcode2DOptions options, string declarationPath, string employeeNumber)
 		{
-			var path = options.OutputPath == null
+			var path = options.OutputPath == null || options.CabinetReferenceId != null
 				? declarationPath
 				: Path.Combine (options.CurrentWorkingDirectory, options.OutputPath);
 
