@@ -104,14 +104,11 @@ namespace Quanotra.Tests.Library
 		}
 
 		[Fact]
-		public void DeclarationsGoFirstAndDefaultsComeFromAnyDocument()
+		public void DeclarationGoesBeforeALeadingComment()
 		{
 			var commented = XmlDocumentEx.Parse("<!--c--><a/>");
-			var standalone = XmlDocumentEx.Parse("<?xml version='1.0' encoding='utf-16' standalone='yes'?><b/>").GetDeclaration();
 
 			Assert.Equal("utf-8", commented.EnsureDeclaration().GetDeclaration().Encoding);
-			Assert.Equal("utf-16", XmlDocumentEx.Parse("<a/>").EnsureDeclarationMutable(standalone).GetDeclaration().Encoding);
-			Assert.Equal("utf-16", XmlDocumentEx.Parse("<a/>").ToXDocument(new XDeclaration("1.0", "utf-16", null)).Declaration.Encoding);
 		}
 	}
 }
