@@ -707,8 +707,7 @@ namespace Quanotra
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self)
 		{
-			var shared = self.Replay(1).AutoConnect();
-			return shared.CreateWaitingDisposable(shared.Subscribe());
+			return self.SubscribeWaitOnDisposed(Observer.Create<T>(Actions.Nop));
 		}
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, IObserver<T> observer)
@@ -719,26 +718,22 @@ namespace Quanotra
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, Action<T> onNext)
 		{
-			var shared = self.Replay(1).AutoConnect();
-			return shared.CreateWaitingDisposable(shared.Subscribe(onNext));
+			return self.SubscribeWaitOnDisposed(Observer.Create(onNext));
 		}
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, Action<T> onNext, Action onCompleted)
 		{
-			var shared = self.Replay(1).AutoConnect();
-			return shared.CreateWaitingDisposable(shared.Subscribe(onNext, onCompleted));
+			return self.SubscribeWaitOnDisposed(Observer.Create(onNext, onCompleted));
 		}
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, Action<T> onNext, Action<Exception> onError)
 		{
-			var shared = self.Replay(1).AutoConnect();
-			return shared.CreateWaitingDisposable(shared.Subscribe(onNext, onError));
+			return self.SubscribeWaitOnDisposed(Observer.Create(onNext, onError));
 		}
 
 		public static IDisposable SubscribeWaitOnDisposed<T>(this IObservable<T> self, Action<T> onNext, Action<Exception> onError, Action onCompleted)
 		{
-			var shared = self.Replay(1).AutoConnect();
-			return shared.CreateWaitingDisposable(shared.Subscribe(onNext, onError, onCompleted));
+			return self.SubscribeWaitOnDisposed(Observer.Create(onNext, onError, onCompleted));
 		}
 
 		public static IDisposable CreateWaitingDisposable<T>(this IObservable<T> self, IDisposable subscription)
