@@ -46,11 +46,11 @@ namespace Quanotra.Runtime.Remoting.Channels.Wipc
 		{
 			var alloc = new Func<string, Tuple<int, IntPtr>>(v =>
 			{
-				var bandV = Encoding.UTF8.GetBytes(v);
-				var r = bandV.Length + 1;
+				var bytes = Encoding.UTF8.GetBytes(v);
+				var r = bytes.Length + 1;
 				var pV = Marshal.AllocHGlobal(r);
-				Marshal.Copy(bandV, 0, pV, bandV.Length);
-				Marshal.WriteByte(pV + bandV.Length, 0); // add C-null character
+				Marshal.Copy(bytes, 0, pV, bytes.Length);
+				Marshal.WriteByte(pV + bytes.Length, 0); // add C-null character
 				return Tuple.Create(r, pV);
 			});
 			return Send(targetWnd, senderWnd, value, timeout, alloc);
@@ -71,14 +71,14 @@ namespace Quanotra.Runtime.Remoting.Channels.Wipc
 		{
 			timeout = timeout ?? TimeSpanEx.DebugAware(TimeSpan.FromSeconds(20));
 
-			var vTuple = alloc(value);
-			var bandV = vTuple.Item1;
-			var pV = vTuple.Item2;
+			var allocation = alloc(value);
+			var size = allocation.Item1;
+			var pV = allocation.Item2;
 
 			var cds = new Win32.COPYDATASTRUCT
 			{
 				dwData = IntPtr.Zero,
-				cbData = bandV,
+				cbData = size,
 				lpData = pV
 			};
 			var pCds = MarshalEx.IntPtrAlloc(cds);
