@@ -100,7 +100,7 @@ namespace Quanotra
 		}
 
 		public static IObservable<XmlDocument>
-		DecryptMutable(this IObservable<XmlDocument> source, X509Certificate2 certificate, bool throwIfNotSigned)
+		DecryptMutable(this IObservable<XmlDocument> source, X509Certificate2 certificate, bool throwIfNotEncrypted)
 		{
 			if (certificate == null)
 			{
@@ -108,7 +108,7 @@ namespace Quanotra
 			}
 			else
 			{
-				return source.Select(x => x.DecryptMutable(certificate, throwIfNotSigned));
+				return source.Select(x => x.DecryptMutable(certificate, throwIfNotEncrypted));
 			}
 		}
 
