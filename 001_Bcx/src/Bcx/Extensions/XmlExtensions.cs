@@ -61,9 +61,7 @@ namespace Quanotra
 			self.WriteTo(writer);
 			writer.Flush();
 
-			var text				= stringWriter.ToString();
-
-			return text;
+			return stringWriter.ToString();
 		}
 		
 		public static XmlDocument
@@ -167,13 +165,13 @@ namespace Quanotra
 		{
 			if (self != null)
 			{
-				var ignored			= false;
+				var changed			= false;
 
-				var xmlVersion		= self.Version   .NullifyIfEmpty(ref ignored);
-				var xmlEncoding		= self.Encoding  .NullifyIfEmpty(ref ignored);
-				var xmlStandalone	= self.Standalone.NullifyIfEmpty(ref ignored);
+				var xmlVersion		= self.Version   .NullifyIfEmpty(ref changed);
+				var xmlEncoding		= self.Encoding  .NullifyIfEmpty(ref changed);
+				var xmlStandalone	= self.Standalone.NullifyIfEmpty(ref changed);
 
-				if (ignored)
+				if (changed)
 				{
 					return document.CreateXmlDeclaration(xmlVersion, xmlEncoding, xmlStandalone);
 				}
