@@ -44,10 +44,10 @@ namespace Quanotra
 				if (maxLength > 3)
 				{
 					int extra;
-					var textLength = Math.DivRem (maxLength - 3, 2, out extra);
-					var endLength = textLength + extra;
+					var startLength = Math.DivRem (maxLength - 3, 2, out extra);
+					var endLength = startLength + extra;
 
-					text = text.Substring (0, textLength) + "..." + text.Substring (text.Length - endLength, endLength);
+					text = text.Substring (0, startLength) + "..." + text.Substring (text.Length - endLength, endLength);
 				}
 				else
 				{
