@@ -534,7 +534,7 @@ namespace Quanotra.ComponentModel
 			{
 				return default(RTag<TEnum>);
 			}
-			throw Helpers.GetAmbiguityException<TEnum>((TagName) value, candidates);
+			throw Helpers.GetAmbiguityException<TEnum>(value, candidates);
 		}
 
 		#endregion
