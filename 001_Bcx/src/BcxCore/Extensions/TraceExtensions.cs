@@ -16,9 +16,9 @@ namespace Quanotra
 
     public static class TraceExtensions
     {
-        #region Contants and Fields
+        #region Constants and Fields
         const int MaxPrintLength = 360;
-        #endregion // Contants and Fields
+        #endregion // Constants and Fields
 
         #region Trace Extensions
         public static IObservable<T> Trace<T>                                           (
