@@ -54,14 +54,14 @@ namespace Quanotra
         public static XName XName<TEnum>(this TEnum value, IRange revision)
             where TEnum : struct
         {
-            return (XName)RTag.Name(value, revision);
+            return RTag.Name(value, revision);
         }
 
 
         public static XName XName<TEnum>(this RTag<TEnum> value)
             where TEnum : struct
         {
-            return (XName)RTag.Name(value);
+            return RTag.Name(value);
         }
         #endregion
 
@@ -85,14 +85,14 @@ namespace Quanotra
         public static XName XNameOrDefault<TEnum>(this TEnum value, IRange revision)
             where TEnum : struct
         {
-            return (XName)RTag.NameOrDefault(value, revision);
+            return RTag.NameOrDefault(value, revision);
         }
 
 
         public static XName XNameOrDefault<TEnum>(this RTag<TEnum> value)
             where TEnum : struct
         {
-            return (XName)RTag.NameOrDefault(value);
+            return RTag.NameOrDefault(value);
         }
         #endregion
 
