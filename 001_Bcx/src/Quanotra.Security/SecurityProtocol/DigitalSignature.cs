@@ -98,7 +98,7 @@ namespace Quanotra
 				{
 					sessionKey.KeySize = 256;
 
-					SoapExtensions.CreateSecurityNodeIdNotDefined (source, xmlNamespaceManager);
+					SoapExtensions.CreateSecurityNodeIfNotDefined (source, xmlNamespaceManager);
 
 					SoapExtensions.EncryptBody (source,
 						xmlNamespaceManager,
@@ -154,7 +154,7 @@ namespace Quanotra
 			{
 				var xmlNamespaceManager = SoapExtensions.CreateXmlNamespaceManager (source);
 
-				SoapExtensions.CreateSecurityNodeIdNotDefined (source, xmlNamespaceManager);
+				SoapExtensions.CreateSecurityNodeIfNotDefined (source, xmlNamespaceManager);
 				SoapExtensions.PrepareMessageForSignature (source,
 					certificate,
 					xmlNamespaceManager,
@@ -229,17 +229,17 @@ namespace Quanotra
 
 		static bool ShouldVerifySignature()
 		{
-			string varname = System.Environment.GetEnvironmentVariable ("SIG_CHECK");
-			if (string.IsNullOrEmpty (varname))
+			string value = System.Environment.GetEnvironmentVariable ("SIG_CHECK");
+			if (string.IsNullOrEmpty (value))
 			{
 				return true;
 			}
 
-			Quanotra.Diagnostics.TraceMT.WriteLine ("#### SIG_CHECK={0}", varname);
+			Quanotra.Diagnostics.TraceMT.WriteLine ("#### SIG_CHECK={0}", value);
 
-			varname = varname.ToLowerInvariant ();
+			value = value.ToLowerInvariant ();
 
-			return varname != "0" && varname != "false";
+			return value != "0" && value != "false";
 		}
 
 		static void VerifySignature(this System.Security.Cryptography.Xml.SignedXml signedXml, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
@@ -307,10 +307,10 @@ namespace Quanotra
 			var keyNode = new System.Security.Cryptography.Xml.KeyInfoNode (SoapExtensions.CreateSecurityTokenReferenceNodeForSessionKey (xmlMessage, sessionKeyId));
 			encryptedData.KeyInfo.AddClause (keyNode);
 
-			System.Xml.XmlNode keyElement = xmlMessage.ImportNode (encryptedData.GetXml (), true);
+			System.Xml.XmlNode encryptedDataElement = xmlMessage.ImportNode (encryptedData.GetXml (), true);
 
 			SoapExtensions.RemoveAllChildren (bodyElement);
-			bodyElement.AppendChild (keyElement);
+			bodyElement.AppendChild (encryptedDataElement);
 		}
 
 		static void EncryptSessionKey(System.Xml.XmlDocument xmlMessage, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, System.Xml.XmlNamespaceManager xmlNamespaceManager, System.Security.Cryptography.RijndaelManaged sessionKey, string encryptedDataId, string sessionKeyId)
@@ -358,9 +358,8 @@ namespace Quanotra
 
 		static string GetEncodedSubjectKeyId(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
 		{
-			string subjectKeyIdOid = XmlConstant.SubjectKeyIdOid;
 			var subjectKeyId = (System.Security.Cryptography.X509Certificates.X509SubjectKeyIdentifierExtension)
-				certificate.Extensions[subjectKeyIdOid];
+				certificate.Extensions[XmlConstant.SubjectKeyIdOid];
 
 			if (subjectKeyId == null)
 			{
@@ -459,9 +458,9 @@ namespace Quanotra
 
 		static void CheckEncryptedDataId(System.Xml.XmlElement sessionKeyNode, System.Xml.XmlNamespaceManager xmlNamespaceManager, string encryptedDataId)
 		{
-			string keyReferenceId = string.Format ("e:ReferenceList/e:DataReference[@URI='#{0}']", encryptedDataId);
+			string dataReferencePath = string.Format ("e:ReferenceList/e:DataReference[@URI='#{0}']", encryptedDataId);
 
-			if (sessionKeyNode.SelectSingleNode (keyReferenceId, xmlNamespaceManager) == null)
+			if (sessionKeyNode.SelectSingleNode (dataReferencePath, xmlNamespaceManager) == null)
 			{
 				throw new EncryptionException ("Encrypted body id is not referenced in encrypted key.");
 			}
@@ -469,9 +468,9 @@ namespace Quanotra
 
 		static string GetEncryptionMethodAlgorithm(System.Xml.XmlElement xmlElement, System.Xml.XmlNamespaceManager xmlNamespaceManager)
 		{
-			var encryptionAlgorithm = "e:EncryptionMethod/@Algorithm";
+			var encryptionAlgorithmPath = "e:EncryptionMethod/@Algorithm";
 
-			System.Xml.XmlNode encryptionMethodNode = xmlElement.SelectSingleNode (encryptionAlgorithm, xmlNamespaceManager);
+			System.Xml.XmlNode encryptionMethodNode = xmlElement.SelectSingleNode (encryptionAlgorithmPath, xmlNamespaceManager);
 
 			if (encryptionMethodNode == null)
 			{
@@ -483,9 +482,9 @@ namespace Quanotra
 
 		static void CheckEncryptionMethod(System.Xml.XmlElement xmlElement, System.Xml.XmlNamespaceManager xmlNamespaceManager, string expectedAlgorithm)
 		{
-			var encryptionAlgorithm = "e:EncryptionMethod/@Algorithm";
+			var encryptionAlgorithmPath = "e:EncryptionMethod/@Algorithm";
 
-			System.Xml.XmlNode encryptionMethodNode = xmlElement.SelectSingleNode (encryptionAlgorithm, xmlNamespaceManager);
+			System.Xml.XmlNode encryptionMethodNode = xmlElement.SelectSingleNode (encryptionAlgorithmPath, xmlNamespaceManager);
 
 			if (encryptionMethodNode == null)
 			{
@@ -629,13 +628,13 @@ namespace Quanotra
 			System.Xml.XmlElement binarySecurityTokenElement = xmlMessage.CreateElement (XmlPrefix.WsSecurity, "BinarySecurityToken", UriConstant.XmlNamespaceWsSecurity);
 			securityElement.AppendChild (binarySecurityTokenElement);
 
-			System.Xml.XmlAttribute eValueTypeAttribute = xmlMessage.CreateAttribute ("ValueType");
-			eValueTypeAttribute.Value = UriConstant.XmlNamespaceX509v3TokenProfile;
-			binarySecurityTokenElement.Attributes.Append (eValueTypeAttribute);
+			System.Xml.XmlAttribute valueTypeAttribute = xmlMessage.CreateAttribute ("ValueType");
+			valueTypeAttribute.Value = UriConstant.XmlNamespaceX509v3TokenProfile;
+			binarySecurityTokenElement.Attributes.Append (valueTypeAttribute);
 
-			System.Xml.XmlAttribute eEncodingTypeAttribute = xmlMessage.CreateAttribute ("EncodingType");
-			eEncodingTypeAttribute.Value = UriConstant.XmlNamespaceBase64Binary;
-			binarySecurityTokenElement.Attributes.Append (eEncodingTypeAttribute);
+			System.Xml.XmlAttribute encodingTypeAttribute = xmlMessage.CreateAttribute ("EncodingType");
+			encodingTypeAttribute.Value = UriConstant.XmlNamespaceBase64Binary;
+			binarySecurityTokenElement.Attributes.Append (encodingTypeAttribute);
 
 			System.Xml.XmlAttribute idAttr = xmlMessage.CreateAttribute (XmlPrefix.WsUtility, "Id", UriConstant.XmlNamespaceUtility);
 			idAttr.Value = binarySecurityTokenId;
@@ -767,7 +766,7 @@ namespace Quanotra
 		/// Check if a "Security" element already exists. End users may have already defined this element 
 		/// at a correct location (following specifications) and giving other Id than the default one.
 		/// In such a case another one should not be created.
-		static System.Xml.XmlElement CreateSecurityNodeIdNotDefined(System.Xml.XmlDocument xmlMessage, System.Xml.XmlNamespaceManager xmlNamespaceManager)
+		static System.Xml.XmlElement CreateSecurityNodeIfNotDefined(System.Xml.XmlDocument xmlMessage, System.Xml.XmlNamespaceManager xmlNamespaceManager)
 		{
 			System.Xml.XmlElement securityElement = SoapExtensions.GetSecurityNode (xmlMessage, xmlNamespaceManager);
 
@@ -777,9 +776,9 @@ namespace Quanotra
 				System.Xml.XmlElement headerElement = SoapExtensions.GetHeader (xmlMessage, xmlNamespaceManager);
 				headerElement.AppendChild (securityElement);
 
-				System.Xml.XmlAttribute useUnderstandAttribute = xmlMessage.CreateAttribute ("s", "mustUnderstand", UriConstant.XmlNamespaceSoapEnvelope);
-				useUnderstandAttribute.Value = "1";
-				securityElement.Attributes.Append (useUnderstandAttribute);
+				System.Xml.XmlAttribute mustUnderstandAttribute = xmlMessage.CreateAttribute ("s", "mustUnderstand", UriConstant.XmlNamespaceSoapEnvelope);
+				mustUnderstandAttribute.Value = "1";
+				securityElement.Attributes.Append (mustUnderstandAttribute);
 			}
 
 			return securityElement;
