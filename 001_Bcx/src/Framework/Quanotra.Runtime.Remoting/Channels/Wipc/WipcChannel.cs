@@ -27,8 +27,7 @@ namespace Quanotra.Runtime.Remoting.Channels.Wipc
                     (
                         ct => Task.Run(() =>
                         {
-                            var result = WipcNative.SendUtf8(targetWnd, responseListener.Handle, inputSelector(self), timeout);
-                            return result;
+                            return WipcNative.SendUtf8(targetWnd, responseListener.Handle, inputSelector(self), timeout);
                         }, ct)
                     );
 
