@@ -119,8 +119,8 @@ namespace Quanotra
 
 		static bool HostIsMono()
 		{
-			var assemblyFileName = Process.GetCurrentProcess ().MainModule.FileName;
-			var result = 0 == string.Compare ("mono", Path.GetFileNameWithoutExtension (assemblyFileName), StringComparison.OrdinalIgnoreCase);
+			var hostFileName = Process.GetCurrentProcess ().MainModule.FileName;
+			var result = 0 == string.Compare ("mono", Path.GetFileNameWithoutExtension (hostFileName), StringComparison.OrdinalIgnoreCase);
 			return result;
 		}
 
