@@ -240,10 +240,10 @@ namespace Quanotra
 				underlyingMutex.Dispose();
 			}
 
-			private Mutex(System.Threading.Mutex underlyingMutex, bool createdNew)
+			private Mutex(System.Threading.Mutex underlyingMutex, bool owned)
 			{
 				this.underlyingMutex = underlyingMutex;
-				this.owned = createdNew;
+				this.owned = owned;
 			}
 
 			/// <summary>
