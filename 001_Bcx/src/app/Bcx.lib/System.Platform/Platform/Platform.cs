@@ -339,22 +339,22 @@ namespace Quanotra
 			private static void FixOsxWineCertificateValidation()
 			{
 				var fields        = CertificateValidatorTypes.NonNull ().Select (type => CertificateValidatorMacOsxField (type));
-				var flaggedFields = fields.NonNull ().FirstOrDefault ();
+				var flaggedField  = fields.NonNull ().FirstOrDefault ();
 
-				if (flaggedFields != null)
+				if (flaggedField != null)
 				{
 					// make sure the type constructor is done (the field we're about to read is initialized inside);
 					// note that we cannot use the X509CertificateCollection type because the static constructor of
 					// that type is not defined, at all;
 
-					RuntimeHelpers.RunClassConstructor (flaggedFields.DeclaringType.TypeHandle);
+					RuntimeHelpers.RunClassConstructor (flaggedField.DeclaringType.TypeHandle);
 
 					// until the type constructor is done, the value we read is not the final value we want to see;
 
-					if ((bool) flaggedFields.GetValue (null))
+					if ((bool) flaggedField.GetValue (null))
 					{
 						TraceMT.WriteLine ("#### Platform.FixOsxWineCertificateValidation -- done");
-						flaggedFields.SetValue (null, false);
+						flaggedField.SetValue (null, false);
 					}
 				}
 			}
