@@ -30,7 +30,7 @@ namespace Quanotra.Swissdec.Services
 
             this.TaskPoolCompletionMonitorRepository.Dispose ();
 
-            ((IObservable<Unit>) monitor ?? Observable.Empty<Unit> ()).LastOrDefaultAsync ().Subscribe (this.disposed);
+            (monitor ?? Observable.Empty<Unit> ()).LastOrDefaultAsync ().Subscribe (this.disposed);
         }
 
         private readonly AsyncSubject<Unit> disposed = new AsyncSubject<Unit> ();
