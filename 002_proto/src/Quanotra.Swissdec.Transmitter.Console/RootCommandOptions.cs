@@ -51,7 +51,7 @@ namespace Quanotra.Swissdec.Transmitter
 			{
 				var subcommandArgs = new List<string> ();
 
-				var optionSet = new VerbOptionSet ()
+				this.optionSet = new VerbOptionSet ()
 				{
 					{ "h|help",  "Show this message",
 					              (c) => (subcommandArgs.Count == 0),
@@ -61,8 +61,6 @@ namespace Quanotra.Swissdec.Transmitter
 					              v => this.CurrentWorkingDirectory = v},
 					{ "<>",      v => subcommandArgs.Add (v) }
 				};
-
-				this.optionSet = optionSet;
 
 				Parse (args);
 
