@@ -263,9 +263,9 @@ namespace Quanotra.Swissdec.Transmitter
 			var context     = this.Context;
 			var cwd         = this.CurrentWorkingDirectory;
 
-			Func<object, string, IEnumerable<string>, CommandOptions> f;
+			Func<object, string, IEnumerable<string>, CommandOptions> factory;
 
-			if (!commandOptionsFactories.TryGetValue (command, out f))
+			if (!commandOptionsFactories.TryGetValue (command, out factory))
 			{
 				if (command.StartsWith ("-"))
 				{
@@ -275,7 +275,7 @@ namespace Quanotra.Swissdec.Transmitter
 				throw new CommandLineException (this, string.Format ("Unknown command '{0}'", command));
 			}
 
-			return f (context, cwd, commandArgs);
+			return factory (context, cwd, commandArgs);
 		}
 
 		private string GetUsage()
