@@ -91,9 +91,9 @@ namespace Quanotra.Swissdec.Transmitter
 					: GetEnvironmentListeners (listenerEnv);
 			}
 
-			private static IEnumerable<TraceListener> GetEnvironmentListeners(string environment)
+			private static IEnumerable<TraceListener> GetEnvironmentListeners(string listenerEnv)
 			{
-				foreach (var listener in environment.ToLowerInvariant ().Split (';'))
+				foreach (var listener in listenerEnv.ToLowerInvariant ().Split (';'))
 				{
 					if (listener.StartsWith ("console.out") || listener.StartsWith ("con.out"))
 					{
