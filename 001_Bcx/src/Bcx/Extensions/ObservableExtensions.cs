@@ -265,9 +265,9 @@ namespace Quanotra
 							// Initialize the dictionary
 							if (currentDictionary == null)
 							{
-								var p1 = values.ToKeyValuePair(keySelector, resultSelector);
-								var p2 = p1.Where(item => resultPredicate(default(TResult), item.Value));
-								currentDictionary = ImmutableDictionary.CreateRange(keyComparer, p2);
+								var pairs = values.ToKeyValuePair(keySelector, resultSelector);
+								var initialItems = pairs.Where(item => resultPredicate(default(TResult), item.Value));
+								currentDictionary = ImmutableDictionary.CreateRange(keyComparer, initialItems);
 
 								observer.OnNext(currentDictionary);
 							}
